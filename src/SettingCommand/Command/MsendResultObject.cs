@@ -1,0 +1,8 @@
+using Umbrella.PF.BusinessLogic.Deploy.Mapply;
+
+namespace SettingCommand
+{
+    internal class MsendResultObject : McommonResultObject
+    {
+    }
+}

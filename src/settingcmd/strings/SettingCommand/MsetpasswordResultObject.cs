@@ -1,0 +1,9 @@
+using Umbrella.PF.BusinessLogic.Deploy.Mapply;
+
+namespace SettingCommand
+{
+	public class MsetpasswordResultObject : McommonResultObject
+	{
+
+	}
+}

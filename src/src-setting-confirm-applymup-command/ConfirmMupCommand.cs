@@ -1,0 +1,169 @@
+using BrAdminCmd.BusinessLogic.Deploy;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Umbrella.Common.Data.Device;
+using Umbrella.Common.Data.Log;
+using Umbrella.Common.Data.Result;
+using Umbrella.Common.Data.Deploy;
+using Umbrella.Common.Deployment;
+using Umbrella.PF.BusinessLogic.Common;
+using Umbrella.PF.BusinessLogic.Device.ErrorHelper;
+using Umbrella.PF.BusinessLogic.Deploy.Mapply;
+using Umbrella.PF.BusinessLogic.Device;
+
+namespace SettingCommand
+{
+    class ConfirmMup
+    {
+        internal static int Execute(ConfirmMupCommandOptions option)
+        {
+            Program.ExitIfInvalidOption(option);
+
+            var logger = Program.logger;
+            ConfirmMupProfileManager m;
+            try
+            {
+                m = new ConfirmMupProfileManager(option,
+                    CsvDelims.ConvertSubOptionValueToCsvDelimiter(option.CsvDelimiter));
+            }
+            catch (Exception)
+            {
+                return ExitCode.ToExitCode(AppLayerResult.ErrInvalidFormatCsvFile);
+            }
+            (bool result, string errorString) = m.IsValidProfile(null);
+            if (!result)
+            {
+                Program.logger.WriteLine(errorString);
+                return ExitCode.ToExitCode(AppLayerResult.ErrArgumentValue);
+            }
+
+            (List<McommonProfile> profiles, string errorMessage) = m.CreateProfiles(false);
+            if (profiles == null)
+            {
+                logger.WriteLine(errorMessage);
+                return ExitCode.ToExitCode(AppLayerResult.ErrArgumentValue);
+            }
+
+            var mupProfiles = profiles.Select(p => p as ConfirmMupProfile).ToList();
+            bool err;
+            using (McommonManager m1 = new ConfirmMupManager())
+            {
+                (bool resultPrepare, List<string> resultErrorMessage) = m1.PrepareResultFile(option, m.GetProfileHeaders());
+                if (!resultPrepare)
+                {
+                    resultErrorMessage.ForEach(message => logger.WriteLine(message));
+                    return ExitCode.ToExitCode(AppLayerResult.ErrResultCsvFileCreate);
+                }
+
+                ((ConfirmMupManager)m1).Execute(mupProfiles);
+
+                err = m1.HasError;
+            }
+
+            logger.WriteLine("Result: " + (err ? "Error" : "Done"));
+
+            return ExitCode.ToExitCode(err ? AppLayerResult.ErrPartially : AppLayerResult.Success);
+        }
+    }
+
+    public class ConfirmMupManager : McommonManager
+    {
+        protected override bool IsSpecifiedOutputDir(IMultiCommonOption option)
+        {
+            return false;
+        }
+
+        public void Execute(List<ConfirmMupProfile> profiles)
+        {
+            if (profiles == null)
+            {
+                throw new ArgumentNullException(nameof(profiles));
+            }
+
+            List<(ConfirmMupProfile, DeviceData)> pairs = new List<(ConfirmMupProfile, DeviceData)>();
+
+            profiles.ForEach(profile =>
+            {
+                OnNotify(profile,
+                    CallbackResult.PreSearch,
+                    isRecoredTime: true);
+
+                (bool search, (DeviceData d, _)) = SearchDevice(profile, Program.configuration);
+
+                if (search)
+                {
+                    pairs.Add((profile, d));
+                }
+            });
+
+            ExitIfDuplicateDevices(pairs.Select(pair => pair.Item2));
+
+            pairs.ForEach(pair =>
+            {
+                var (profile, d) = pair;
+                OnNotify(profile,
+                    CallbackResult.PreSearch,
+                    isRecoredTime: true);
+
+                if (!d.MupSupport)
+                {
+                    OnNotify(profile, CallbackResult.NotSupported, isRecoredTime: true);
+                    return;
+                }
+
+                profile.Status = d.MupRegistrationStatus;
+                profile.Error = d.MupRegistrationError;
+                profile.ErrorDetail = d.MupErrorDetail;
+
+                OnNotify(profile, CallbackResult.Success, isRecoredTime: true);
+            });
+        }
+    }
+
+    public class ConfirmMupProfile : McommonProfile
+    {
+        public override McommonResultObject ResultObject { get; set; } = new ConfirmMupResultObject();
+
+        public ConfirmMupProfile(string[] values = null) : base(values)
+        {
+        }
+
+        public BrMupRegistrationStatus Status
+        {
+            get => (ResultObject as ConfirmMupResultObject).Status;
+            set => (ResultObject as ConfirmMupResultObject).Status = value;
+        }
+        public BrMupRegistrationError Error
+        {
+            get => (ResultObject as ConfirmMupResultObject).Error;
+            set => (ResultObject as ConfirmMupResultObject).Error = value;
+        }
+        public string ErrorDetail
+        {
+            get => (ResultObject as ConfirmMupResultObject).ErrorDetail;
+            set => (ResultObject as ConfirmMupResultObject).ErrorDetail = value;
+        }
+
+        public override bool OnNotify(CallbackResult result, bool isRecoredTime = false)
+        {
+            if (base.OnNotify(result, isRecoredTime))
+            {
+                return true;
+            }
+
+            if (result != CallbackResult.Success)
+            {
+                return true;
+            }
+
+            var r = ResultObject as ConfirmMupResultObject;
+
+            ResultObject.ResultDetail = r.Status == BrMupRegistrationStatus.Registered
+                ? "Registered"
+                : r.GetErrorString();
+
+            return true;
+        }
+    }
+}
