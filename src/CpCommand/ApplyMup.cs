@@ -6,7 +6,6 @@ using Umbrella.Common.Data.Deploy;
 using Umbrella.Common.Data.Device;
 using Umbrella.Common.Data.Result;
 using Umbrella.Common.Deployment;
-using Umbrella.PF.BusinessLogic.Device;
 using Umbrella.PF.BusinessLogic.Deploy;
 using Umbrella.PF.BusinessLogic.Deploy.Mapply;
 using Umbrella.PF.Control.Deploy;

@@ -4,16 +4,12 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Collections.Generic;
 using Umbrella.Common.Data.Device;
-using Umbrella.Common.Data.Control;
 using Umbrella.Common.Data.Deploy;
 using Umbrella.Common.Data.Result;
-using Umbrella.Common.Data.Print.PrinterCommand.MciHelperProgram;
 using Umbrella.Common.Deployment;
 using Umbrella.PF.BusinessLogic.CryptPjl;
-using Umbrella.PF.BusinessLogic.Device;
 using Umbrella.PF.BusinessLogic.Deploy;
 using Umbrella.PF.BusinessLogic.Deploy.Mapply;
-using Umbrella.PF.BusinessLogic.Search;
 using Umbrella.PF.Control.Deploy;
 
 namespace SettingCommand

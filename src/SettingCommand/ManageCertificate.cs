@@ -7,7 +7,6 @@ using Umbrella.Common.Data.ConfigurationControl;
 using Umbrella.Common.Data.Device;
 using Umbrella.Common.Data.Deploy;
 using Umbrella.Common.Data.Result;
-using Umbrella.Common.Data.Security;
 using Umbrella.Common.Deployment;
 using Umbrella.Common.Log;
 using Umbrella.PF.BusinessLogic.CertificationInfo;

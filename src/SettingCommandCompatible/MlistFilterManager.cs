@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Umbrella.Common.Data.Device;
 using Umbrella.Common.Deployment;
-using Umbrella.Common.Resource;
 using Umbrella.PF.BusinessLogic.Deploy.Mapply;
 
 namespace SettingCommand

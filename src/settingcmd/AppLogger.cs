@@ -12,11 +12,12 @@ namespace SettingCommand
         /// メッセージを保存するだけでなく、デバッグ用としてコンソールにも表示するラッパー定義メソッド
         /// </summary>
         /// <param name="msg">メッセージ</param>
-        /// <param name="withConsole">情報保存と同時にコンソールへ表示する場合は true</param>
-        public void WriteLine(string msg, bool withConsole = true)
+        /// <param name="isOutputToConsole">情報保存と同時にコンソールへ表示する場合は true</param>
+        /// <param name="withTimeStamp">ログファイルへ時刻を付けて書く場合は true</param>
+        public void WriteLine(string msg, bool isOutputToConsole = true, bool withTimeStamp = false)
         {
             Logger.Debug(LogCategory.SettingCommand, msg);
-            if (withConsole)
+            if (isOutputToConsole)
             {
                 System.Console.WriteLine(msg);
             }
@@ -38,7 +39,7 @@ namespace SettingCommand
                         // そこでdispose責任が発生するので、Dispose不要。
                         // http://referencesource.microsoft.com/#mscorlib/system/IO/streamwriter.cs,28b14371e48825f5,references
                         stream = null;
-                        writer.WriteLine(msg);
+                        writer.WriteLine(withTimeStamp ? $"[{System.DateTime.Now}] {msg}" : msg);
                     }
                 }
                 finally

@@ -2,13 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.IO;
-using BrAdminCmd.BusinessLogic.Deploy;
 using Umbrella.Common.Data.Device;
 using Umbrella.Common.Data.Log;
 using Umbrella.Common.Data.Result;
 using Umbrella.Common.Data.Deploy;
 using Umbrella.Common.Deployment;
-using Umbrella.PF.BusinessLogic.Device.ErrorHelper;
 using Umbrella.PF.BusinessLogic.Deploy.Mapply;
 
 namespace SettingCommand

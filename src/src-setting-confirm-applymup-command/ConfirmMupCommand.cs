@@ -1,4 +1,3 @@
-using BrAdminCmd.BusinessLogic.Deploy;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -7,10 +6,7 @@ using Umbrella.Common.Data.Log;
 using Umbrella.Common.Data.Result;
 using Umbrella.Common.Data.Deploy;
 using Umbrella.Common.Deployment;
-using Umbrella.PF.BusinessLogic.Common;
-using Umbrella.PF.BusinessLogic.Device.ErrorHelper;
 using Umbrella.PF.BusinessLogic.Deploy.Mapply;
-using Umbrella.PF.BusinessLogic.Device;
 
 namespace SettingCommand
 {

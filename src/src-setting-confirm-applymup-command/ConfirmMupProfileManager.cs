@@ -1,4 +1,3 @@
-using BrAdminCmd.BusinessLogic.Deploy;
 using System.Collections.Generic;
 using System.Linq;
 using System;

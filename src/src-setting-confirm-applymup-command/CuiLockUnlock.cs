@@ -1,4 +1,3 @@
-using BrAdminCmd.BusinessLogic.Deploy;
 using System.Linq;
 using System.Threading;
 using Umbrella.Common.Deployment;

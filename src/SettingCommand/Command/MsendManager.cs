@@ -6,7 +6,6 @@ using Umbrella.Common.Data.Device;
 using Umbrella.Common.Data.Result;
 using Umbrella.Common.Data.Snmp;
 using Umbrella.Common.Deployment;
-using Umbrella.Common.PF.Configuration;
 using Umbrella.PF.BusinessLogic.Deploy.Mapply;
 using Umbrella.PF.BusinessLogic.Send;
 
@@ -44,7 +43,7 @@ namespace SettingCommand
             using (var cts = new CancellationTokenSource())
             {
                 SnmpConfig snmpconf = Program.configuration.SectionSnmp.ConvertToSnmpConfig();
-                var send = new Send();
+                var send = new Umbrella.PF.BusinessLogic.Send.Send();
 
                 System.Threading.Tasks.Task.WaitAll(send.SendFile(result => OnNotify(list4NodeName.First(p => result.MachineId == p.Pair.Key.MachineId).Profile, result.Result, true, null), list4NodeName.Select(p => p.Pair).ToList(), snmpconf, cts.Token, true, 1000),
                                                     send.SendFile(result => OnNotify(list4IpAddress.First(p => result.MachineId == p.Pair.Key.MachineId).Profile, result.Result, true, null), list4IpAddress.Select(p => p.Pair).ToList(), snmpconf, cts.Token, false, 1000));

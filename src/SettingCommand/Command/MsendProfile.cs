@@ -1,7 +1,6 @@
 using Umbrella.Common.Data.Result;
 using Umbrella.Common.Data.Snmp;
 using Umbrella.Common.Deployment;
-using Umbrella.Common.PF.Configuration;
 using Umbrella.PF.BusinessLogic.Deploy.Mapply;
 using Umbrella.PF.BusinessLogic.Send;
 

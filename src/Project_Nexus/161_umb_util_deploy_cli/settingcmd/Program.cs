@@ -4,7 +4,6 @@ using ConvertSettingLib;
 using Umbrella.Common.Data;
 using Umbrella.Common.Data.ConfigurationControl;
 using Umbrella.Common.Data.Device;
-using Umbrella.Common.Data.Device.SnmpSetting;
 using Umbrella.Common.Data.Deploy;
 using Umbrella.Common.Data.Log;
 using Umbrella.Common.Data.Result;
@@ -14,16 +13,14 @@ using Umbrella.Common.Log;
 using Umbrella.Common.Util;
 using Umbrella.Common.Util.Deploy;
 using Umbrella.Common.Util.Http;
-using Umbrella.Common.Util.Snmp;
 using Umbrella.PF.BusinessLogic.Deploy;
 using Umbrella.PF.BusinessLogic.Deploy.Mapply;
 using Umbrella.PF.BusinessLogic.LightSolution;
 using Umbrella.PF.BusinessLogic.Password;
-using Umbrella.PF.BusinessLogic.Prototype;
 using Umbrella.PF.BusinessLogic.Send;
 using Umbrella.PF.BusinessLogic.UsbControl;
 using Umbrella.PF.Control.Deploy;
-using Umbrella.PF.Control.Deploy.PhoenixSessionManager;
+using static Umbrella.PF.Control.Deploy.PhoenixSessionManager;
 using Newtonsoft;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -272,7 +269,7 @@ namespace SettingCommand
                               .WithParsed<ApplyCommandOptions>(options =>
                                    { exitCode = Apply(options); })
                               .WithParsed<MapplyCommandOptions>(options =>
-                                   { exitCode = Mapply(options); })
+                                   { exitCode = options is ApplyCommandOptions ? exitCode : Mapply(options); })
                               .WithParsed<ApplyMupCommandOptions>(options =>
                                    { exitCode = ApplyMup.Execute(options); })
                               .WithParsed<ConfirmMupCommandOptions>(options =>
@@ -284,7 +281,7 @@ namespace SettingCommand
                               .WithParsed<ListActiveFuncCommandOptions>(options =>
                                    { exitCode = ListActivateFunc(options); })
                               .WithParsed<MlistActiveFuncCommandOption>(options =>
-                                   { exitCode = MlistActiveFunc(options); })
+                                   { exitCode = options is ListActiveFuncCommandOptions ? exitCode : MlistActiveFunc(options); })
                               .WithParsed<ListFilterCommandOptions>(options =>
                                    { exitCode = ListFilter.Execute(options); })
                               .WithParsed<ManageCertificateCommandOptions>(options =>
@@ -292,7 +289,7 @@ namespace SettingCommand
                               .WithParsed<SetPasswordCommandOption>(options =>
                                    { exitCode = SetPassword(options); })
                               .WithParsed<MsetPasswordCommandOption>(options =>
-                                   { exitCode = MsetPassword(options); })
+                                   { exitCode = options is SetPasswordCommandOption ? exitCode : MsetPassword(options); })
                               .WithParsed<PackCommandOptions>(options =>
                                    { exitCode = Pack(options); })
                               .WithParsed<UnpackCommandOptions>(options =>

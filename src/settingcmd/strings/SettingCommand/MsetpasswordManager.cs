@@ -6,13 +6,10 @@ using System.Threading;
 using SettingCommand;
 
 using Umbrella.Common.Data.Device;
-using Umbrella.Common.Data.Filter;
 using Umbrella.Common.Data.Log;
 using Umbrella.Common.Data.Result;
 using Umbrella.Common.Deployment;
 using Umbrella.Common.Util;
-using Umbrella.Common.Validity;
-using Umbrella.PF.BusinessLogic.Data.Log;
 using Umbrella.PF.BusinessLogic.Deploy.Mapply;
 using Umbrella.PF.BusinessLogic.Password;
 

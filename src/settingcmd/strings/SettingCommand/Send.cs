@@ -2,16 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
-using Umbrella.Common.Configuration.Xml;
 using Umbrella.Common.Data.Device;
 using Umbrella.Common.Data.Log;
 using Umbrella.Common.Data.Result;
 using Umbrella.Common.Data.Snmp;
 using Umbrella.Common.Deployment;
-using Umbrella.Common.Logger;
-using Umbrella.PF.BusinessLogic.Data.Log;
 using Umbrella.PF.BusinessLogic.Deploy.Mapply;
-using Umbrella.PF.BusinessLogic.Discover;
 using Umbrella.PF.BusinessLogic.Send;
 using Umbrella.PF.BusinessLogic.UsbControl;
 
@@ -114,9 +110,9 @@ namespace SettingCommand
 
 			var snmpConfig = Program.configuration.SectionSnmp.ConvertToSnmpConfig();
 
-			var send = new Umbrella.PF.BusinessLogic.Send.Send();
+			var sender = new Umbrella.PF.BusinessLogic.Send.Send();
 
-			var task = send.SendFile(umbrellaCallbackResult =>
+			var task = sender.SendFile(umbrellaCallbackResult =>
 			{
 				Program.logger.WriteLine("State: " + McommonProfile.ConvertResultToMessage(umbrellaCallbackResult.Result));
 			},

@@ -1,0 +1,173 @@
+// Replaces the maker's Umbrella library: start-up helpers, file and string utilities.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Umbrella.Common.Data.Deploy;
+
+namespace Umbrella.Common.Util
+{
+    public static class SettingUtils
+    {
+        private const int SchemaRevisionMax = 10;
+
+        // The maker's libraries registered the licence of a component they used; this replacement uses none.
+        public static void RegisterLicense()
+        {
+        }
+
+        public static int GetSchemaRevisionMax() => SchemaRevisionMax;
+
+        public static string GetMyLocalAppDirectory(string appName)
+        {
+            var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData,
+                                                              Environment.SpecialFolderOption.Create),
+                                    appName);
+            Directory.CreateDirectory(path);
+            return path;
+        }
+    }
+
+    public static class FileUtil
+    {
+        public static void WriteAllText(string path, string contents)
+        {
+            Umbrella.PF.BusinessLogic.Deploy.Mapply.Util.MakeSureFolderPath(path);
+            File.WriteAllText(path, contents);
+        }
+
+        public static void WriteAllBytes(string path, byte[] bytes)
+        {
+            Umbrella.PF.BusinessLogic.Deploy.Mapply.Util.MakeSureFolderPath(path);
+            File.WriteAllBytes(path, bytes);
+        }
+    }
+
+    public static class JsonUtil
+    {
+        public static JObject ParseToJObjectWoTimeZoneConversion(string json) =>
+            JsonConvert.DeserializeObject<JObject>(json, new JsonSerializerSettings { DateParseHandling = DateParseHandling.None });
+    }
+
+    public static class StringUtil
+    {
+        private static readonly string[] WellKnownPasswords =
+            {
+                "password", "passw0rd", "p@ssw0rd", "administrator", "admin123", "qwertyui", "qwerty123", "iloveyou",
+                "letmein1", "welcome1", "sunshine", "football", "baseball", "trustno1", "initpass", "access14"
+            };
+
+        /// <summary>
+        /// True for a password of one repeated character, a plain run such as 12345678 or abcdefgh, or a well-known one.
+        /// </summary>
+        public static bool IsMatchWithWeakPassword(string password)
+        {
+            var lower = password.ToLowerInvariant();
+            if (lower.Distinct().Count() == 1 || WellKnownPasswords.Contains(lower))
+            {
+                return true;
+            }
+
+            var steps = lower.Zip(lower.Skip(1), (a, b) => b - a).Distinct().ToList();
+            return steps.Count == 1 && Math.Abs(steps[0]) == 1;
+        }
+    }
+
+    public class AppSettings
+    {
+        public bool Debug { get; set; }
+    }
+
+    public class AppSettingsManager
+    {
+        public AppSettings AppSettings { get; private set; } = new AppSettings();
+
+        public async Task Load(string path)
+        {
+            if (File.Exists(path))
+            {
+                AppSettings = JsonConvert.DeserializeObject<AppSettings>(await File.ReadAllTextAsync(path)) ?? new AppSettings();
+            }
+        }
+    }
+
+    public static class SettingDebugger
+    {
+        /// <summary>
+        /// Debug messages reach the text log only when the app settings ask for it.
+        /// </summary>
+        public static bool Enabled { get; private set; }
+
+        public static void Setup(bool debug) => Enabled = debug;
+    }
+}
+
+namespace Umbrella.Common.Util.Http
+{
+    public static class ProtocolSetup
+    {
+        public static void SetTlsVersion()
+        {
+            // .NET negotiates TLS 1.2 or newer by itself; nothing is left to set.
+        }
+    }
+}
+
+namespace Umbrella.Common.Data.Deploy
+{
+    public enum SettingCommunicationMode
+    {
+        Standard,
+        Web
+    }
+}
+
+namespace Umbrella.PF.Control.Deploy
+{
+    public static class EnumerableExtensions
+    {
+        public static void ForEach<T>(this IEnumerable<T> items, Action<T> action)
+        {
+            foreach (var item in items)
+            {
+                action(item);
+            }
+        }
+    }
+
+    public static class PhoenixSessionManager
+    {
+        public static SettingCommunicationMode CommunicationMode { get; private set; } = SettingCommunicationMode.Standard;
+
+        /// <summary>
+        /// Holds the communication mode of the session until it is disposed.
+        /// </summary>
+        public sealed class PhoenixSessionManagerMaintainer : IDisposable
+        {
+            private readonly SettingCommunicationMode _previous;
+
+            public PhoenixSessionManagerMaintainer(SettingCommunicationMode mode)
+            {
+                _previous = CommunicationMode;
+                CommunicationMode = mode;
+            }
+
+            public void Dispose() => CommunicationMode = _previous;
+        }
+    }
+}
+
+namespace Umbrella.PF.BusinessLogic.Deploy.Mapply
+{
+    public static class Util
+    {
+        public static void MakeSureFolderPath(string filePath)
+        {
+            var directory = Path.GetDirectoryName(Path.GetFullPath(filePath));
+            Directory.CreateDirectory(directory);
+        }
+    }
+}
