@@ -1033,7 +1033,7 @@ namespace SettingCommand
                 device.DevicePassword = deployKey.DevicePassword;
             }
 
-            if (!IsPnsSettingFile(applyCommandOption.FilePath, device.DevicePassword))
+            if (!IsPnsSettingFile(applyCommandOption.FilePath, deployKey?.EdpkPassword ?? applyCommandOption.Password))
             {
                 Console.WriteLine(Resources.YOU_MUST_SPECIFY_A_SETTINGS_FILE);
                 return ExitCode.ToExitCode(CallbackResult.ExFileMgmtMissingMandatoryArgument);
