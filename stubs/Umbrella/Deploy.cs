@@ -113,13 +113,17 @@ namespace Umbrella.Common.Data.Deploy
 
 namespace Umbrella.PF.BusinessLogic.Deploy
 {
+    /// <summary>
+    /// Each operation checks the DevicePassword that the device carries (from the search, a deploy key or a profile row).
+    /// </summary>
     public partial class Deploy
     {
         public Task<List<DeployResult>> DeployAsync(Action<UmbrellaCallbackResult> callback, List<DeviceData> devices, string password,
                                                     SettingFileData settingFileData, ConfigurationControl configuration,
                                                     CancellationToken cancellationToken, bool nekoMode, string packagePassword,
                                                     DeployOptions deployOptions = null) =>
-            DeviceRun.Each(devices, device => device, (_, result) => callback?.Invoke(result), device => Apply(device, settingFileData, packagePassword, deployOptions ?? new DeployOptions()));
+            DeviceRun.Each(devices, device => device, (_, result) => callback?.Invoke(result),
+                           device => Apply(device, settingFileData, packagePassword, deployOptions ?? new DeployOptions()));
 
         public Task<List<UmbrellaCallbackResult>> RetrieveAsync(Action<(UmbrellaCallbackResult umbrellaCallbackResult, RetrieveResult retrieveResult)> callback,
                                                                 List<DeviceRetrieveProfile> profiles, ConfigurationControl configuration,
@@ -142,21 +146,28 @@ namespace Umbrella.PF.BusinessLogic.Deploy
         {
             var deployResult = new DeployResult();
             var (settings, result) = SettingsJson.Read(settingFileData, packagePassword);
-            var errors = settings == null ? new List<string>() : Validate(settings, options);
+            var errors = result == CallbackResult.Success ? Validate(settings, options) : new List<string>();
             var values = SettingsJson.Values(settings);
             deployResult.Result = DeviceStore.UpdateWithPassword(device, record =>
             {
-                deployResult.Errors.AddRange(errors);
                 if (result != CallbackResult.Success || errors.Count > 0)
                 {
+                    deployResult.Errors.AddRange(errors);
                     return errors.Count > 0 ? CallbackResult.ValidationError : result;
                 }
 
                 record.Settings.Merge(values, new JsonMergeSettings { MergeArrayHandling = MergeArrayHandling.Replace });
+                if (options.SkipVerify)
+                {
+                    return CallbackResult.Success;
+                }
+
                 deployResult.Errors.AddRange(SettingsJson.Leaves(values)
-                                                         .Where(leaf => !JToken.DeepEquals(SettingsJson.Find(record.Settings, leaf.names), leaf.value))
-                                                         .Select(leaf => $"{String.Join(".", leaf.names)}: read back {SettingsJson.Find(record.Settings, leaf.names)?.ToString(Formatting.None) ?? "nothing"}, applied {leaf.value.ToString(Formatting.None)}"));
-                return options.SkipVerify || deployResult.Errors.Count == 0 ? CallbackResult.Success : CallbackResult.VerifyError;
+                                                         .Select(leaf => (leaf.names, leaf.value, readBack: SettingsJson.Find(record.Settings, leaf.names)))
+                                                         .Where(leaf => !JToken.DeepEquals(leaf.readBack, leaf.value))
+                                                         .Select(leaf => $"{String.Join(".", leaf.names)}: applied {leaf.value.ToString(Formatting.None)}, "
+                                                                       + $"read back {leaf.readBack?.ToString(Formatting.None) ?? "nothing"}"));
+                return deployResult.Errors.Count == 0 ? CallbackResult.Success : CallbackResult.VerifyError;
             });
             return deployResult;
         }
@@ -171,9 +182,9 @@ namespace Umbrella.PF.BusinessLogic.Deploy
                 return new List<string>();
             }
 
-            if ((string)(settings["attributes"] as JObject)?["software_id"] != "pns_firmware")
+            if ((string)(settings["attributes"] as JObject)?["software_id"] != SettingsJson.SoftwareId)
             {
-                return new List<string> { "attributes.software_id: not pns_firmware" };
+                return new List<string> { $"attributes.software_id: not {SettingsJson.SoftwareId}" };
             }
 
             var schemaFile = options.ConvertOptions?.Schema;
@@ -200,17 +211,12 @@ namespace Umbrella.PF.BusinessLogic.Deploy
 
         private static UmbrellaCallbackResult Retrieve(DeviceRetrieveProfile profile)
         {
-            var template = (settings: (JObject)null, result: CallbackResult.Success);
-            if (profile.Template != null)
-            {
-                template = SettingsJson.Read(profile.Template, profile.Password);
-            }
-
+            var (template, templateResult) = profile.Template == null ? (null, CallbackResult.Success) : SettingsJson.Read(profile.Template, profile.Password);
             JObject printerSettings = null;
             var result = DeviceStore.UpdateWithPassword(profile.Device, record =>
             {
                 printerSettings = (JObject)record.Settings.DeepClone();
-                return template.result;
+                return templateResult;
             });
             if (result != CallbackResult.Success)
             {
@@ -221,13 +227,13 @@ namespace Umbrella.PF.BusinessLogic.Deploy
             {
                 ["attributes"] = new JObject { ["software_id"] = SettingsJson.SoftwareId, ["schema_revision"] = SettingUtils.GetSchemaRevisionMax() }
             };
-            if (template.settings == null)
+            if (template == null)
             {
                 retrieved.Merge(printerSettings);
             }
             else
             {
-                foreach (var (names, _) in SettingsJson.Leaves(SettingsJson.Values(template.settings)))
+                foreach (var (names, _) in SettingsJson.Leaves(SettingsJson.Values(template)))
                 {
                     var value = SettingsJson.Find(printerSettings, names);
                     if (value != null)

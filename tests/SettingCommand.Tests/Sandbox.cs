@@ -29,6 +29,9 @@ namespace SettingCommand.Tests
 
         public string DevicesPath { get; }
 
+        public string Program { get; set; } = System.IO.Path.Combine(AppContext.BaseDirectory.Replace(System.IO.Path.Combine("tests", "SettingCommand.Tests"), "src"),
+                                                                     "SettingCommand.dll");
+
         public string Path(string name) => System.IO.Path.Combine(Root, name);
 
         public string Write(string name, string contents)
@@ -54,8 +57,6 @@ namespace SettingCommand.Tests
 
         public (int ExitCode, string Output) RunWithInput(string input, params string[] args)
         {
-            var program = System.IO.Path.Combine(AppContext.BaseDirectory.Replace(System.IO.Path.Combine("tests", "SettingCommand.Tests"), "src"),
-                                                 "SettingCommand.dll");
             var start = new ProcessStartInfo("dotnet")
             {
                 RedirectStandardOutput = true,
@@ -63,7 +64,7 @@ namespace SettingCommand.Tests
                 RedirectStandardInput = true,
                 WorkingDirectory = Root
             };
-            start.ArgumentList.Add(program);
+            start.ArgumentList.Add(Program);
             args.ToList().ForEach(start.ArgumentList.Add);
             start.Environment["XDG_DATA_HOME"] = Path("xdg");
             start.Environment["UMBRELLA_DEVICES"] = DevicesPath;

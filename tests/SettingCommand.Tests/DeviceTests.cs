@@ -1,0 +1,241 @@
+using System.IO;
+using System.Linq;
+using ICSharpCode.SharpZipLib.Zip;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace SettingCommand.Tests
+{
+    public class DeviceTests
+    {
+        private const string Printer1 = "127.0.0.11";
+
+        private const string Password1 = "Initpass01";
+
+        private const string Settings = @"{""attributes"":{""software_id"":""pns_firmware"",""schema_revision"":3},
+                                          ""general"":{""sleep_time"":9,""toner_save"":true},""network"":{""dns_server"":""1.2.3.4""}}";
+
+        private static string SleepTime(string value) => $@"{{""attributes"":{{""software_id"":""pns_firmware""}},""general"":{{""sleep_time"":{value}}}}}";
+
+        private static (int ExitCode, string Output) Apply(Sandbox sandbox, string file, params string[] more) =>
+            sandbox.Run(new[] { "apply", "--ip", Printer1, "--file", file, "--password", Password1 }.Concat(more).ToArray());
+
+        private static JObject Expected(string settings)
+        {
+            var expected = JObject.Parse(settings);
+            expected.Remove("attributes");
+            return expected;
+        }
+
+        private static void AssertSettings(Sandbox sandbox, string ip, JObject expected) =>
+            Assert.True(JToken.DeepEquals(expected, sandbox.Device(ip)["Settings"]));
+
+        private static JObject ReadPackage(string path, string password = null)
+        {
+            using var zip = new ZipFile(path) { Password = password };
+            return JObject.Parse(new StreamReader(zip.GetInputStream(zip[0])).ReadToEnd());
+        }
+
+        [Fact]
+        public void ApplyPutsTheSettingsIntoThePrinterFoundByIpNodeNameOrSerial()
+        {
+            using var sandbox = new Sandbox();
+            var file = sandbox.Write("s.json", Settings);
+            var byIp = Apply(sandbox, file);
+            Assert.Equal(0, byIp.ExitCode);
+            Assert.Contains("State: Processing", byIp.Output);
+            Assert.Contains("Result: Success", byIp.Output);
+            AssertSettings(sandbox, Printer1, Expected(Settings));
+
+            Assert.Equal(0, sandbox.Run("apply", "--nodename", "brn000002", "--file", file, "--password", "Admin#2024x").ExitCode);
+            AssertSettings(sandbox, "127.0.0.12", Expected(Settings));
+
+            var other = sandbox.Write("o.json", SleepTime("2"));
+            Assert.Equal(0, sandbox.Run("apply", "--serial", "E00000002", "--model", "HL-L", "--file", other, "--password", "Admin#2024x").ExitCode);
+            Assert.Equal(2, (int)sandbox.Device("127.0.0.12")["Settings"]["general"]["sleep_time"]);
+        }
+
+        [Fact]
+        public void ApplyOpensDpkAndEdpkWithThePasswordOrTheDeployKey()
+        {
+            using var sandbox = new Sandbox();
+            sandbox.Write("s.json", Settings);
+            sandbox.Run("pack", "--packfiles", "s.json", "--output", "s.dpk");
+            Assert.Equal(0, Apply(sandbox, "s.dpk").ExitCode);
+            AssertSettings(sandbox, Printer1, Expected(Settings));
+
+            // an .edpk opened with --password, which is the device password too
+            sandbox.Write("e.json", SleepTime("4"));
+            sandbox.Run("pack", "--packfiles", "e.json", "--output", "same.edpk", "--password", Password1);
+            Assert.Equal(0, Apply(sandbox, "same.edpk").ExitCode);
+            Assert.Equal(4, (int)sandbox.Device(Printer1)["Settings"]["general"]["sleep_time"]);
+
+            // a deploy key whose edpk password differs from the device password
+            sandbox.Write("k.json", SleepTime("7"));
+            sandbox.Run("pack", "--packfiles", "k.json", "--output", "k.edpk", "--password", "PkgPass99");
+            sandbox.Run("dkeycreate", "--devicepassword", Password1, "--edpkpassword", "PkgPass99", "--dkeypassword", "K", "--output", "k.dkey");
+            var withKey = sandbox.Run("apply", "--ip", Printer1, "--file", "k.edpk", "--dkey", "k.dkey", "--dkeypassword", "K");
+            Assert.Equal(0, withKey.ExitCode);
+            Assert.Equal(7, (int)sandbox.Device(Printer1)["Settings"]["general"]["sleep_time"]);
+
+            var wrongPackagePassword = Apply(sandbox, "k.edpk");
+            Assert.Equal(111, wrongPackagePassword.ExitCode); // 100 + CallbackResult.ExFileMgmtMissingMandatoryArgument
+            Assert.Contains("settings file", wrongPackagePassword.Output);
+        }
+
+        [Fact]
+        public void ApplyRefusesAWrongPasswordAnUnknownPrinterAndWrongOptions()
+        {
+            using var sandbox = new Sandbox();
+            var file = sandbox.Write("s.json", Settings);
+            var before = sandbox.Device(Printer1)["Settings"];
+            var wrong = sandbox.Run("apply", "--ip", Printer1, "--file", file, "--password", "Wrong#pass1");
+            Assert.Equal(104, wrong.ExitCode); // 100 + CallbackResult.AuthError
+            Assert.True(JToken.DeepEquals(before, sandbox.Device(Printer1)["Settings"]));
+
+            var unknown = sandbox.Run("apply", "--ip", "127.0.0.99", "--file", file, "--password", Password1);
+            Assert.Equal(103, unknown.ExitCode); // 100 + CallbackResult.NotFoundSpecifiedDevice
+            Assert.Contains("Make sure the device is connected.", unknown.Output);
+
+            var notPns = Apply(sandbox, sandbox.Write("n.json", @"{""general"":{}}"));
+            Assert.Equal(111, notPns.ExitCode); // 100 + CallbackResult.ExFileMgmtMissingMandatoryArgument
+            Assert.Contains("settings file", notPns.Output);
+
+            var model = Apply(sandbox, file, "--model", "MF");
+            Assert.Equal(1, model.ExitCode); // AppLayerResult.InvalidOptionParsed
+            Assert.Contains("--model", model.Output);
+
+            var noPjlTable = Apply(sandbox, file, "--pjltable", "none.csv");
+            Assert.Equal(105, noPjlTable.ExitCode); // 100 + CallbackResult.InvalidArgument
+            Assert.Contains("--pjltable does not exist", noPjlTable.Output);
+
+            var enumTable = Apply(sandbox, file, "--enumtable", sandbox.Write("e.txt", ""));
+            Assert.Equal(1, enumTable.ExitCode); // AppLayerResult.InvalidOptionParsed
+            Assert.Contains(".csv or .bin for --enumtable", enumTable.Output);
+
+            sandbox.ChangeDevice("127.0.0.12", d => d["ConfigurationControl"] = true);
+            var controlled = sandbox.Run("apply", "--ip", "127.0.0.12", "--file", file, "--password", "Admin#2024x");
+            Assert.Equal(108, controlled.ExitCode); // 100 + CallbackResult.ProhibitedOperationBecauseConfigurationControl
+            Assert.Equal(1, (int)sandbox.Device("127.0.0.12")["Settings"]["general"]["sleep_time"]);
+        }
+
+        [Fact]
+        public void ApplyValidatesAgainstTheSchemaAndVerifiesWhatItReadsBack()
+        {
+            using var sandbox = new Sandbox();
+            var file = sandbox.Write("s.json", Settings);
+            var schema = sandbox.Write("schema.json", @"{""properties"":{""general"":{""properties"":{""sleep_time"":{},""toner_save"":{}}}}}");
+            var before = sandbox.Device(Printer1)["Settings"];
+            var invalid = Apply(sandbox, file, "--schema", schema);
+            Assert.Equal(120, invalid.ExitCode); // 100 + CallbackResult.ValidationError
+            Assert.Contains("network.dns_server", invalid.Output);
+            Assert.DoesNotContain("general.sleep_time", invalid.Output);
+            Assert.True(JToken.DeepEquals(before, sandbox.Device(Printer1)["Settings"]));
+
+            Assert.Equal(0, Apply(sandbox, file, "--schema", schema, "--skipvalidate").ExitCode);
+            AssertSettings(sandbox, Printer1, Expected(Settings));
+
+            // a null setting is not taken by the printer, so reading it back differs
+            var nulled = sandbox.Write("null.json", SleepTime("null"));
+            var unverified = Apply(sandbox, nulled);
+            Assert.Equal(121, unverified.ExitCode); // 100 + CallbackResult.VerifyError
+            Assert.Contains("general.sleep_time", unverified.Output);
+            Assert.Equal(0, Apply(sandbox, nulled, "--skipverify").ExitCode);
+        }
+
+        [Fact]
+        public void ApplyAndRetrieveCopyTheGivenFileBesideTheTextLogWhenConfigured()
+        {
+            using var sandbox = new Sandbox();
+            // a copy of the program, so that its changed config reaches no other test
+            var copy = Directory.CreateDirectory(sandbox.Path("program")).FullName;
+            foreach (var file in Directory.GetFiles(Path.GetDirectoryName(sandbox.Program)))
+            {
+                File.Copy(file, Path.Combine(copy, Path.GetFileName(file)));
+            }
+
+            var config = Path.Combine(copy, "SettingCommand.dll.config");
+            File.WriteAllText(config, File.ReadAllText(config).Replace(@"""DeploySpecifiedFileOutput"" value=""false""", @"""DeploySpecifiedFileOutput"" value=""true"""));
+            sandbox.Program = Path.Combine(copy, "SettingCommand.dll");
+
+            var settings = sandbox.Write("s.json", Settings);
+            Assert.Equal(0, Apply(sandbox, settings).ExitCode);
+            Assert.Contains("Result: Success", sandbox.Run("retrieve", "--ip", Printer1, "--file", settings, "--password", Password1, "--output", "r.dpk").Output);
+            var logFolder = sandbox.Path(Path.Combine("xdg", "SettingCommand", "Log"));
+            foreach (var name in new[] { "apply", "retrieve" })
+            {
+                var copied = Directory.GetFiles(logFolder, $"*_{Printer1}_{name}_specified_file.bin").Single();
+                Assert.Equal(Settings, File.ReadAllText(copied));
+            }
+        }
+
+        [Fact]
+        public void RetrieveWritesThePrinterSettingsAsDpkOrEdpkKeepingOnlyTheTemplateSettings()
+        {
+            using var sandbox = new Sandbox();
+            Assert.Contains("Result: Success", sandbox.Run("retrieve", "--ip", Printer1, "--password", Password1, "--output", "out.dpk").Output);
+            var package = ReadPackage(sandbox.Path("out.dpk"));
+            Assert.Equal("pns_firmware", (string)package["attributes"]["software_id"]);
+            Assert.True((int)package["attributes"]["schema_revision"] > 0);
+            package.Remove("attributes");
+            Assert.True(JToken.DeepEquals(sandbox.Device(Printer1)["Settings"], package));
+
+            Assert.Contains("Result: Success", sandbox.Run("retrieve", "--ip", Printer1, "--password", Password1, "--output", "out.edpk").Output);
+            Assert.Throws<ZipException>(() => ReadPackage(sandbox.Path("out.edpk"), "other"));
+            Assert.Equal(5, (int)ReadPackage(sandbox.Path("out.edpk"), Password1)["general"]["sleep_time"]);
+
+            var template = sandbox.Write("t.json", @"{""attributes"":{""software_id"":""pns_firmware""},""network"":{""dns_server"":""""},""general"":{""absent"":1}}");
+            Assert.Contains("Result: Success", sandbox.Run("retrieve", "--ip", Printer1, "--password", Password1, "--file", template, "--output", "t.dpk").Output);
+            var kept = ReadPackage(sandbox.Path("t.dpk"));
+            kept.Remove("attributes");
+            Assert.Equal(@"{""network"":{""dns_server"":""0.0.0.0""}}", kept.ToString(Newtonsoft.Json.Formatting.None));
+        }
+
+        [Fact]
+        public void RetrieveRefusesAWrongPasswordAndAMissingOrWrongOutput()
+        {
+            using var sandbox = new Sandbox();
+            var wrong = sandbox.Run("retrieve", "--ip", Printer1, "--password", "Wrong#pass1", "--output", "out.dpk");
+            Assert.Equal(104, wrong.ExitCode); // 100 + CallbackResult.AuthError
+            Assert.False(File.Exists(sandbox.Path("out.dpk")));
+
+            var zip = sandbox.Run("retrieve", "--ip", Printer1, "--password", Password1, "--output", "out.zip");
+            Assert.Equal(1, zip.ExitCode); // AppLayerResult.InvalidOptionParsed
+            Assert.Contains(".dpk or .edpk for --output", zip.Output);
+
+            var none = sandbox.Run("retrieve", "--ip", Printer1, "--password", Password1);
+            Assert.Equal(1, none.ExitCode); // AppLayerResult.InvalidOptionParsed
+            Assert.Contains("No output option set", none.Output);
+        }
+
+        [Fact]
+        public void SetPasswordChangesTheInitialPasswordOnlyOnce()
+        {
+            using var sandbox = new Sandbox();
+            var changed = sandbox.Run("setpassword", "--ip", Printer1, "--newpassword", "N3w#Pass77");
+            Assert.Contains("Result: Success", changed.Output);
+            Assert.Equal("N3w#Pass77", (string)sandbox.Device(Printer1)["AdminPassword"]);
+
+            var again = sandbox.Run("setpassword", "--ip", Printer1, "--newpassword", "Other#Pass88");
+            Assert.Equal(104, again.ExitCode); // 100 + CallbackResult.AuthError
+            Assert.Equal("N3w#Pass77", (string)sandbox.Device(Printer1)["AdminPassword"]);
+
+            sandbox.ChangeDevice("127.0.0.12", d => d["AdminPassword"] = d["InitialPassword"]);
+            sandbox.Run("dkeycreate", "--devicepassword", "Dk#Pass2024", "--dkeypassword", "K", "--output", "d.dkey");
+            Assert.Contains("Result: Success", sandbox.Run("setpassword", "--ip", "127.0.0.12", "--dkey", "d.dkey", "--dkeypassword", "K").Output);
+            Assert.Equal("Dk#Pass2024", (string)sandbox.Device("127.0.0.12")["AdminPassword"]);
+        }
+
+        [Fact]
+        public void SetPasswordRefusesAPasswordOfWrongLengthOrWeak()
+        {
+            using var sandbox = new Sandbox();
+            foreach (var (password, exitCode) in new[] { ("Ab#4567", 13), ("Ab#45678" + new string('x', 25), 13), ("aaaaaaaa", 14), ("12345678", 14), ("password", 14) })
+            {
+                var refused = sandbox.Run("setpassword", "--ip", Printer1, "--newpassword", password);
+                Assert.Equal(exitCode, refused.ExitCode); // AppLayerResult.PasswordLengthIsWrong, WeakPassword
+                Assert.Contains(exitCode == 13 ? "8 to 32" : "too weak", refused.Output);
+            }
+        }
+    }
+}
