@@ -49,7 +49,7 @@ namespace Umbrella.Common.Util
     public static class JsonUtil
     {
         public static JObject ParseToJObjectWoTimeZoneConversion(string json) =>
-            JsonConvert.DeserializeObject<JObject>(json, new JsonSerializerSettings { DateParseHandling = DateParseHandling.None });
+            JObject.Load(new JsonTextReader(new StringReader(json)) { DateParseHandling = DateParseHandling.None });
     }
 
     public static class StringUtil
