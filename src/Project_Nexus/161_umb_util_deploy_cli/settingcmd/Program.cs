@@ -1365,7 +1365,7 @@ namespace SettingCommand
         /// <summary>
         /// ファイルが mApply 設定ファイルかを検査する
         /// </summary>
-        private static Boolean IsPnsSettingFile(String filePath, String password)
+        internal static Boolean IsPnsSettingFile(String filePath, String password)
         {
             var extension = Path.GetExtension(filePath);
 
