@@ -151,9 +151,14 @@ namespace Umbrella.PF.BusinessLogic.UsbControl
 {
     public static class PjlUtil
     {
-        public static void ExecuteWriteStatus(DeviceData device, LogCategory category)
-        {
-            throw new NotImplementedException();
-        }
+        /// <summary>
+        /// Appends the log category and the time to the printer's status log.
+        /// </summary>
+        public static void ExecuteWriteStatus(DeviceData device, LogCategory category) =>
+            DeviceStore.Update(device, record =>
+            {
+                record.StatusLog.Add($"{category} {DateTime.Now:O}");
+                return CallbackResult.Success;
+            });
     }
 }
