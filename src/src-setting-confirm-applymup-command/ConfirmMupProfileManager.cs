@@ -54,6 +54,6 @@ namespace SettingCommand
     public class ConfirmMupResultObject : MupResultObject
     {
         public Umbrella.Common.Data.Device.BrMupRegistrationStatus Status { get; set; }
-        public string ErrorDetail { get; set; }
+        public string ErrorDetail { get => Detail; set => Detail = value; }
     }
 }
