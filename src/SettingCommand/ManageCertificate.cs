@@ -201,7 +201,7 @@ namespace SettingCommand
             try
             {
                 ListCertInfoManager.WriteCsv(manageCertificateCommandOptions.ResultFilePath, resultsToWriteCsv, csvHeaders,
-                    manageCertificateCommandOptions.CsvDelimiter);
+                    CsvDelims.ConvertSubOptionValueToCsvDelimiter(manageCertificateCommandOptions.CsvDelimiter));
             }
             catch (Exception err)
             {
