@@ -160,7 +160,7 @@ namespace SettingCommand.Tests
 
             var settings = sandbox.Write("s.json", Settings);
             Assert.Equal(0, Apply(sandbox, settings).ExitCode);
-            Assert.Contains("Result: Success", sandbox.Run("retrieve", "--ip", Printer1, "--file", settings, "--password", Password1, "--output", "r.dpk").Output);
+            Assert.Equal(0, sandbox.Run("retrieve", "--ip", Printer1, "--file", settings, "--password", Password1, "--output", "r.dpk").ExitCode);
             var logFolder = sandbox.Path(Path.Combine("xdg", "SettingCommand", "Log"));
             foreach (var name in new[] { "apply", "retrieve" })
             {
@@ -173,19 +173,20 @@ namespace SettingCommand.Tests
         public void RetrieveWritesThePrinterSettingsAsDpkOrEdpkKeepingOnlyTheTemplateSettings()
         {
             using var sandbox = new Sandbox();
-            Assert.Contains("Result: Success", sandbox.Run("retrieve", "--ip", Printer1, "--password", Password1, "--output", "out.dpk").Output);
+            Assert.Equal(0, sandbox.Run("retrieve", "--ip", Printer1, "--password", Password1, "--output", "out.dpk").ExitCode);
+            Assert.StartsWith("ElectronicConfirmation ", (string)sandbox.Device(Printer1)["StatusLog"].Single());
             var package = ReadPackage(sandbox.Path("out.dpk"));
             Assert.Equal("pns_firmware", (string)package["attributes"]["software_id"]);
             Assert.True((int)package["attributes"]["schema_revision"] > 0);
             package.Remove("attributes");
             Assert.True(JToken.DeepEquals(sandbox.Device(Printer1)["Settings"], package));
 
-            Assert.Contains("Result: Success", sandbox.Run("retrieve", "--ip", Printer1, "--password", Password1, "--output", "out.edpk").Output);
+            Assert.Equal(0, sandbox.Run("retrieve", "--ip", Printer1, "--password", Password1, "--output", "out.edpk").ExitCode);
             Assert.Throws<ZipException>(() => ReadPackage(sandbox.Path("out.edpk"), "other"));
             Assert.Equal(5, (int)ReadPackage(sandbox.Path("out.edpk"), Password1)["general"]["sleep_time"]);
 
             var template = sandbox.Write("t.json", @"{""attributes"":{""software_id"":""pns_firmware""},""network"":{""dns_server"":""""},""general"":{""absent"":1}}");
-            Assert.Contains("Result: Success", sandbox.Run("retrieve", "--ip", Printer1, "--password", Password1, "--file", template, "--output", "t.dpk").Output);
+            Assert.Equal(0, sandbox.Run("retrieve", "--ip", Printer1, "--password", Password1, "--file", template, "--output", "t.dpk").ExitCode);
             var kept = ReadPackage(sandbox.Path("t.dpk"));
             kept.Remove("attributes");
             Assert.Equal(@"{""network"":{""dns_server"":""0.0.0.0""}}", kept.ToString(Newtonsoft.Json.Formatting.None));
@@ -213,8 +214,9 @@ namespace SettingCommand.Tests
         {
             using var sandbox = new Sandbox();
             var changed = sandbox.Run("setpassword", "--ip", Printer1, "--newpassword", "N3w#Pass77");
-            Assert.Contains("Result: Success", changed.Output);
+            Assert.Equal(0, changed.ExitCode);
             Assert.Equal("N3w#Pass77", (string)sandbox.Device(Printer1)["AdminPassword"]);
+            Assert.StartsWith("AdministratorPasswordSettings ", (string)sandbox.Device(Printer1)["StatusLog"].Single());
 
             var again = sandbox.Run("setpassword", "--ip", Printer1, "--newpassword", "Other#Pass88");
             Assert.Equal(104, again.ExitCode); // 100 + CallbackResult.AuthError
@@ -222,7 +224,7 @@ namespace SettingCommand.Tests
 
             sandbox.ChangeDevice("127.0.0.12", d => d["AdminPassword"] = d["InitialPassword"]);
             sandbox.Run("dkeycreate", "--devicepassword", "Dk#Pass2024", "--dkeypassword", "K", "--output", "d.dkey");
-            Assert.Contains("Result: Success", sandbox.Run("setpassword", "--ip", "127.0.0.12", "--dkey", "d.dkey", "--dkeypassword", "K").Output);
+            Assert.Equal(0, sandbox.Run("setpassword", "--ip", "127.0.0.12", "--dkey", "d.dkey", "--dkeypassword", "K").ExitCode);
             Assert.Equal("Dk#Pass2024", (string)sandbox.Device("127.0.0.12")["AdminPassword"]);
         }
 
