@@ -121,11 +121,13 @@ namespace Umbrella.PF.BusinessLogic.Deploy
             {
                 DeployProfileHeader.IpAddress, DeployProfileHeader.NodeName, DeployProfileHeader.SerialNumber, DeployProfileHeader.MacAddress,
                 DeployProfileHeader.ModelName, DeployProfileHeader.MACHINE_ID, DeployProfileHeader.Password, DeployProfileHeader.FilePath,
-                DeployProfileHeader.EdpkFilePassword
+                DeployProfileHeader.EdpkFilePassword, DeployProfileHeader.NewPassword, DeployProfileHeader.CuiLockPassword,
+                DeployProfileHeader.PROFILE_DIR
             };
 
         /// <summary>
-        /// Writes the profile of the devices: a CSV whose password and file columns are left for the user to fill in, or
+        /// Writes the profile of the devices: a CSV with the columns of every profile command, those the device does not
+        /// tell (passwords, files) left for the user to fill in, or
         /// with a profile password a zip holding that CSV as an AES-256 entry under the password.
         /// </summary>
         public static Task ExportSettingProfiles(List<SettingProfile> profiles, string outputPath, ConfigurationSectionOperationMode operationMode,
@@ -135,9 +137,8 @@ namespace Umbrella.PF.BusinessLogic.Deploy
             csv.AppendLine(CsvText.Format(ExportedColumns.Select(c => c.GetString()), delimiter));
             foreach (var d in profiles.Select(p => p.DeviceInformation))
             {
-                // The password and file columns stay empty for the user to fill in.
-                var row = new[] { d.IpAddress, d.NodeName, d.SerialNumber, d.MacAddress, d.ModelName, d.MachineId, "", "", "" };
-                csv.AppendLine(CsvText.Format(row, delimiter));
+                var row = new[] { d.IpAddress, d.NodeName, d.SerialNumber, d.MacAddress, d.ModelName, d.MachineId };
+                csv.AppendLine(CsvText.Format(row.Concat(Enumerable.Repeat("", ExportedColumns.Length - row.Length)), delimiter));
             }
 
             var bytes = new UTF8Encoding(false).GetBytes(csv.ToString());

@@ -14,11 +14,11 @@ namespace SettingCommand.Tests
 {
     public class DiscoveryTests
     {
-        private const string ProfileHeader = "IpAddress;NodeName;SerialNumber;MacAddress;ModelName;MachineId;Password;FilePath;EdpkPassword";
+        private const string ProfileHeader = "IpAddress;NodeName;SerialNumber;MacAddress;ModelName;MachineId;Password;FilePath;EdpkPassword;NewPassword;CuiLockPassword;ProfileDir";
 
-        private const string Row1 = "127.0.0.11;BRN000001;E00000001;00:80:77:00:00:01;MFC-L8900CDW;machine-0001;;;";
+        private const string Row1 = "127.0.0.11;BRN000001;E00000001;00:80:77:00:00:01;MFC-L8900CDW;machine-0001;;;;;;";
 
-        private const string Row2 = "127.0.0.12;BRN000002;E00000002;00:80:77:00:00:02;HL-L6400DW;machine-0002;;;";
+        private const string Row2 = "127.0.0.12;BRN000002;E00000002;00:80:77:00:00:02;HL-L6400DW;machine-0002;;;;;;";
 
         private const string CertHeader = "IpAddress;NodeName;CommonName;ActionNeeded;CurrentExpiryDate;NewExpiryDate";
 
