@@ -146,8 +146,6 @@ namespace Umbrella.PF.BusinessLogic.Deploy.Mapply
         public string Result { get; set; } = "";
 
         public string ResultDetail { get; set; } = "";
-
-        public DateTime? Time { get; set; }
     }
 
     public abstract class McommonProfile
@@ -172,11 +170,6 @@ namespace Umbrella.PF.BusinessLogic.Deploy.Mapply
         /// </summary>
         public virtual bool OnNotify(CallbackResult result, bool isRecoredTime = false)
         {
-            if (isRecoredTime)
-            {
-                ResultObject.Time = DateTime.Now;
-            }
-
             if (IsProgress(result))
             {
                 return true;
@@ -228,7 +221,7 @@ namespace Umbrella.PF.BusinessLogic.Deploy.Mapply
             Util.MakeSureFolderPath(path);
             _writer = new StreamWriter(path, false, new UTF8Encoding(false));
             _delimiter = delimiter;
-            _writer.WriteLine(CsvText.Format(headers.Concat(new[] { "Result", "ResultDetail", "Time" }), delimiter));
+            _writer.WriteLine(CsvText.Format(headers.Concat(new[] { "Result", "ResultDetail" }), delimiter));
             _writer.Flush();
         }
 
@@ -237,12 +230,7 @@ namespace Umbrella.PF.BusinessLogic.Deploy.Mapply
             var values = profile.Values ?? new[] { profile.IpAddress, profile.NodeName, profile.SerialNumber };
             lock (_writer)
             {
-                _writer.WriteLine(CsvText.Format(values.Concat(new[]
-                                                                {
-                                                                    profile.ResultObject.Result,
-                                                                    profile.ResultObject.ResultDetail,
-                                                                    profile.ResultObject.Time?.ToString("s")
-                                                                }),
+                _writer.WriteLine(CsvText.Format(values.Concat(new[] { profile.ResultObject.Result, profile.ResultObject.ResultDetail }),
                                                  _delimiter));
                 _writer.Flush();
             }
@@ -353,7 +341,8 @@ namespace Umbrella.PF.BusinessLogic.Deploy.Mapply
             var device = DeviceData.Search(profile.IpAddress, profile.NodeName, profile.SerialNumber, null, configuration).FirstOrDefault();
             if (device == null)
             {
-                OnNotify(profile, CallbackResult.NotFoundSpecifiedDevice, true);
+                OnNotify(profile, CallbackResult.NotFoundSpecifiedDevice, true,
+                         McommonProfile.ConvertResultToMessage(CallbackResult.NotFoundSpecifiedDevice));
                 return (false, (null, false));
             }
 
