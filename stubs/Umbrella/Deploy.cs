@@ -254,25 +254,6 @@ namespace Umbrella.PF.BusinessLogic.Deploy
     }
 
     /// <summary>
-    /// Runs an operation on each device in turn, telling the callback that it is processing and then its final result.
-    /// </summary>
-    internal static class DeviceRun
-    {
-        public static Task<List<T>> Each<TItem, T>(List<TItem> items, Func<TItem, DeviceData> deviceOf, Action<TItem, T> callback, Func<TItem, T> run)
-            where T : UmbrellaCallbackResult, new() =>
-            Task.Run(() => items.Select(item =>
-            {
-                var device = deviceOf(item);
-                callback(item, new T { ClientId = device.ClientId, MachineId = device.MachineId, Result = CallbackResult.Processing });
-                var result = run(item);
-                result.ClientId = device.ClientId;
-                result.MachineId = device.MachineId;
-                callback(item, result);
-                return result;
-            }).ToList());
-    }
-
-    /// <summary>
     /// A pns settings JSON: its attributes and its settings, each setting named by the path of property names to it.
     /// </summary>
     internal static class SettingsJson

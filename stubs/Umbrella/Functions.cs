@@ -14,24 +14,31 @@ using Umbrella.Common.Data.Snmp;
 
 namespace Umbrella.PF.BusinessLogic
 {
+    /// <summary>
+    /// Runs an operation on each device in turn, telling the callback that it is processing and then its final result.
+    /// </summary>
     internal static class DeviceRun
     {
+        public static Task<List<T>> Each<TItem, T>(List<TItem> items, Func<TItem, DeviceData> deviceOf, Action<TItem, T> callback, Func<TItem, T> run)
+            where T : UmbrellaCallbackResult, new() =>
+            Task.Run(() => items.Select(item =>
+            {
+                var device = deviceOf(item);
+                callback(item, new T { ClientId = device.ClientId, MachineId = device.MachineId, Result = CallbackResult.Processing });
+                var result = run(item);
+                result.ClientId = device.ClientId;
+                result.MachineId = device.MachineId;
+                callback(item, result);
+                return result;
+            }).ToList());
+
         /// <summary>
         /// Runs the work for each device in order: the callback hears Processing and then the device's final result.
         /// </summary>
-        public static Task<List<UmbrellaCallbackResult>> Each<T>(Action<UmbrellaCallbackResult> callback, IEnumerable<T> items,
-                                                                Func<T, DeviceData> device, Func<T, CallbackResult> work)
-        {
-            var results = items.Select(item =>
-            {
-                var machineId = device(item).MachineId;
-                callback?.Invoke(new UmbrellaCallbackResult { ClientId = machineId, MachineId = machineId, Result = CallbackResult.Processing });
-                var result = new UmbrellaCallbackResult { ClientId = machineId, MachineId = machineId, Result = work(item) };
-                callback?.Invoke(result);
-                return result;
-            }).ToList();
-            return Task.FromResult(results);
-        }
+        public static Task<List<UmbrellaCallbackResult>> Each<TItem>(Action<UmbrellaCallbackResult> callback, List<TItem> items,
+                                                                     Func<TItem, DeviceData> deviceOf, Func<TItem, CallbackResult> work) =>
+            Each<TItem, UmbrellaCallbackResult>(items, deviceOf, (_, result) => callback?.Invoke(result),
+                                                item => new UmbrellaCallbackResult { Result = work(item) });
 
         /// <summary>
         /// The data of the file as the printer receives it: FailureFileNotFound when there is no such file.
