@@ -147,16 +147,7 @@ namespace SettingCommand.Tests
         public void ApplyAndRetrieveCopyTheGivenFileBesideTheTextLogWhenConfigured()
         {
             using var sandbox = new Sandbox();
-            // a copy of the program, so that its changed config reaches no other test
-            var copy = Directory.CreateDirectory(sandbox.Path("program")).FullName;
-            foreach (var file in Directory.GetFiles(Path.GetDirectoryName(sandbox.Program)))
-            {
-                File.Copy(file, Path.Combine(copy, Path.GetFileName(file)));
-            }
-
-            var config = Path.Combine(copy, "SettingCommand.dll.config");
-            File.WriteAllText(config, File.ReadAllText(config).Replace(@"""DeploySpecifiedFileOutput"" value=""false""", @"""DeploySpecifiedFileOutput"" value=""true"""));
-            sandbox.Program = Path.Combine(copy, "SettingCommand.dll");
+            sandbox.SetConfig("DeploySpecifiedFileOutput", "true");
 
             var settings = sandbox.Write("s.json", Settings);
             Assert.Equal(0, Apply(sandbox, settings).ExitCode);

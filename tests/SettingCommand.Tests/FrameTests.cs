@@ -45,6 +45,16 @@ namespace SettingCommand.Tests
         }
 
         [Fact]
+        public void ACommandListedAsInvalidInTheConfigIsRefused()
+        {
+            using var sandbox = new Sandbox();
+            sandbox.SetConfig("InvalidCommand", "unpack,pack");
+            var refused = sandbox.Run("pack", "--packfiles", "a.json", "--output", "b.dpk");
+            Assert.Equal(InvalidOptionParsed, refused.ExitCode);
+            Assert.Contains("not available", refused.Output);
+        }
+
+        [Fact]
         public void LogFileHoldsTheCommandLineWithSecretsMaskedAndTimedMessages()
         {
             using var sandbox = new Sandbox();

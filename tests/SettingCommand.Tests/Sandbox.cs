@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -33,6 +34,22 @@ namespace SettingCommand.Tests
                                                                      "SettingCommand.dll");
 
         public string Path(string name) => System.IO.Path.Combine(Root, name);
+
+        /// <summary>
+        /// Runs a copy of the program whose config sets the key to the value, so that the change reaches no other test.
+        /// </summary>
+        public void SetConfig(string key, string value)
+        {
+            var copy = Directory.CreateDirectory(Path("program")).FullName;
+            foreach (var file in Directory.GetFiles(System.IO.Path.GetDirectoryName(Program)))
+            {
+                File.Copy(file, System.IO.Path.Combine(copy, System.IO.Path.GetFileName(file)));
+            }
+
+            var config = System.IO.Path.Combine(copy, "SettingCommand.dll.config");
+            File.WriteAllText(config, Regex.Replace(File.ReadAllText(config), $"key=\"{key}\" value=\"[^\"]*\"", $"key=\"{key}\" value=\"{value}\""));
+            Program = System.IO.Path.Combine(copy, "SettingCommand.dll");
+        }
 
         public string Write(string name, string contents)
         {
