@@ -72,6 +72,10 @@ namespace SettingCommand.Tests
             Assert.Equal(0, run.ExitCode);
             Assert.Equal(42, (int)sandbox.Device("127.0.0.12")["Settings"]["general"]["sleep_time"]);
 
+            sandbox.Run("exportprofile", "--output", sandbox.Path("e/p.csv"), "--profilepassword", "Z");
+            sandbox.Run("mapply", "--profile", sandbox.Path("e/p.zip"), "--profilepassword", "Z", "--result", sandbox.Path("e/r.csv"));
+            Assert.Equal(2, File.ReadAllLines(sandbox.Path("e/r.csv")).Count(r => r.Contains("Make sure the file you want exists")));
+
             sandbox.Run("dkeycreate", "--devicepassword", "Initpass01", "--dkeypassword", "K", "--output", sandbox.Path("k.dkey"));
             var profile = sandbox.Write("w.csv", "IpAddress;Password;FilePath\n127.0.0.11;wrong;s.json\n");
             Assert.Equal(0, sandbox.Run("mapply", "--profile", profile, "--csvdelim", "semicolon", "--dkey", sandbox.Path("k.dkey"), "--dkeypassword", "K").ExitCode);
