@@ -140,22 +140,18 @@ namespace Umbrella.PF.Control.Deploy
 
     public static class PhoenixSessionManager
     {
-        public static SettingCommunicationMode CommunicationMode { get; private set; } = SettingCommunicationMode.Standard;
-
         /// <summary>
-        /// Holds the communication mode of the session until it is disposed.
+        /// Keeps the printers' sessions open in the communication mode until it is disposed; the printer stand-in needs no session.
         /// </summary>
         public sealed class PhoenixSessionManagerMaintainer : IDisposable
         {
-            private readonly SettingCommunicationMode _previous;
-
             public PhoenixSessionManagerMaintainer(SettingCommunicationMode mode)
             {
-                _previous = CommunicationMode;
-                CommunicationMode = mode;
             }
 
-            public void Dispose() => CommunicationMode = _previous;
+            public void Dispose()
+            {
+            }
         }
     }
 }
