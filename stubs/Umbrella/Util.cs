@@ -54,25 +54,19 @@ namespace Umbrella.Common.Util
 
     public static class StringUtil
     {
-        private static readonly string[] WellKnownPasswords =
-            {
-                "password", "passw0rd", "p@ssw0rd", "administrator", "admin123", "qwertyui", "qwerty123", "iloveyou",
-                "letmein1", "welcome1", "sunshine", "football", "baseball", "trustno1", "initpass", "access14"
-            };
-
         /// <summary>
-        /// True for a password of one repeated character, a plain run such as 12345678 or abcdefgh, or a well-known one.
+        /// True for a password that holds fewer than three of lowercase letters, uppercase letters, digits and symbols.
         /// </summary>
         public static bool IsMatchWithWeakPassword(string password)
         {
-            var lower = password.ToLowerInvariant();
-            if (lower.Distinct().Count() == 1 || WellKnownPasswords.Contains(lower))
-            {
-                return true;
-            }
-
-            var steps = lower.Zip(lower.Skip(1), (a, b) => b - a).Distinct().ToList();
-            return steps.Count == 1 && Math.Abs(steps[0]) == 1;
+            var kinds = new[]
+                {
+                    password.Any(char.IsLower),
+                    password.Any(char.IsUpper),
+                    password.Any(char.IsDigit),
+                    password.Any(c => !char.IsLetterOrDigit(c))
+                };
+            return kinds.Count(k => k) < 3;
         }
     }
 

@@ -223,12 +223,17 @@ namespace SettingCommand.Tests
         public void SetPasswordRefusesAPasswordOfWrongLengthOrWeak()
         {
             using var sandbox = new Sandbox();
-            foreach (var (password, exitCode) in new[] { ("Ab#4567", 13), ("Ab#45678" + new string('x', 25), 13), ("aaaaaaaa", 14), ("12345678", 14), ("password", 14) })
-            {
-                var refused = sandbox.Run("setpassword", "--ip", Printer1, "--newpassword", password);
-                Assert.Equal(exitCode, refused.ExitCode); // AppLayerResult.PasswordLengthIsWrong, WeakPassword
-                Assert.Contains(exitCode == 13 ? "8 to 32" : "too weak", refused.Output);
-            }
+            var length = sandbox.Run("setpassword", "--ip", Printer1, "--newpassword", "Ab1", "--password", Password1);
+            Assert.Equal(13, length.ExitCode); // AppLayerResult.PasswordLengthIsWrong
+            Assert.Contains("The password length must be between 8 and 32.", length.Output);
+
+            var weak = sandbox.Run("setpassword", "--ip", Printer1, "--newpassword", "abcdefgh1", "--password", Password1);
+            Assert.Equal(14, weak.ExitCode); // AppLayerResult.WeakPassword
+            Assert.Contains("The password must consist of at least three of the following: lowercase letters (a-z), uppercase letters (A-Z)", weak.Output);
+            Assert.Equal(Password1, (string)sandbox.Device(Printer1)["AdminPassword"]);
+
+            Assert.Equal(0, sandbox.Run("setpassword", "--ip", Printer1, "--newpassword", "Abcdefgh1", "--password", Password1).ExitCode);
+            Assert.Equal("Abcdefgh1", (string)sandbox.Device(Printer1)["AdminPassword"]);
         }
     }
 }

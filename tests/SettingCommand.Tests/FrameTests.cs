@@ -20,10 +20,11 @@ namespace SettingCommand.Tests
             using var sandbox = new Sandbox(agreeEula: false);
             var refused = sandbox.Run("listfilter", "--ip", "127.0.0.11");
             Assert.Equal(EulaNotAgreed, refused.ExitCode);
-            Assert.Contains("EULA", refused.Output);
+            Assert.Contains("Please enter the value 'yes' in the -Agree option to deploy.", refused.Output);
 
             var declined = sandbox.RunWithInput("x\nN\n", "eula");
-            Assert.Equal(2, Regex.Matches(declined.Output, "Y/N").Count);
+            Assert.Contains(">> Mapply -license ^> license.txt", declined.Output);
+            Assert.Equal(2, Regex.Matches(declined.Output, Regex.Escape("[yes(y)/no(n)] ")).Count);
             Assert.Equal(EulaNotAgreed, sandbox.Run("listfilter", "--ip", "127.0.0.11").ExitCode);
 
             sandbox.RunWithInput("y\n", "eula");
@@ -51,7 +52,7 @@ namespace SettingCommand.Tests
             sandbox.SetConfig("InvalidCommand", "unpack,pack");
             var refused = sandbox.Run("pack", "--packfiles", "a.json", "--output", "b.dpk");
             Assert.Equal(InvalidOptionParsed, refused.ExitCode);
-            Assert.Contains("not available", refused.Output);
+            Assert.Contains("Specifying an invalid command.", refused.Output);
         }
 
         [Fact]
@@ -107,7 +108,9 @@ namespace SettingCommand.Tests
             var output = sandbox.Path("merged.json");
 
             Assert.Equal(InvalidOptionParsed, sandbox.Run("mergeschema", "--mainschema", main, "--output", output).ExitCode);
-            Assert.Equal(InvalidArgument, sandbox.Run("mergeschema", "--mainschema", main, "--subschema", sandbox.Path("no.json"), "--output", output).ExitCode);
+            var noSub = sandbox.Run("mergeschema", "--mainschema", main, "--subschema", sandbox.Path("no.json"), "--output", output);
+            Assert.Equal(InvalidArgument, noSub.ExitCode);
+            Assert.Contains("The specified sub schema file does not exist.", noSub.Output);
             Assert.Equal(InvalidOptionParsed, sandbox.Run("mergeschema", "--mainschema", main, "--subschema", text, "--output", output).ExitCode);
             Assert.Equal(MergeSchemaSchemaParseError, sandbox.Run("mergeschema", "--mainschema", main, "--subschema", broken, "--output", output).ExitCode);
             Assert.False(File.Exists(output));

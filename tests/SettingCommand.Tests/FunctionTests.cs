@@ -40,7 +40,7 @@ namespace SettingCommand.Tests
             Assert.StartsWith("System ", (string)device["StatusLog"].Single());
 
             var missing = sandbox.Run("send", "--ip", Printer, "--file", "nothing.pjl");
-            Assert.Contains("The file you specified does not exist.", missing.Output);
+            Assert.Contains("The specified file does not exist.", missing.Output);
             Assert.Equal(100 + 13, missing.ExitCode); // CallbackResult.CsvFileNotFoundException
         }
 
@@ -151,7 +151,7 @@ namespace SettingCommand.Tests
 
             var none = sandbox.Run("listactivefunc", "--ip", Printer);
             Assert.Equal(0, none.ExitCode);
-            Assert.Contains("No functions are activated.", none.Output);
+            Assert.Contains("No functions were activated.", none.Output);
         }
 
         [Fact]

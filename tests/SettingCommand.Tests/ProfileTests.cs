@@ -110,7 +110,7 @@ namespace SettingCommand.Tests
             Assert.Equal("Admin#2024x", (string)sandbox.Device("127.0.0.12")["AdminPassword"]);
             var rows = File.ReadAllLines(sandbox.Path("r.csv"));
             Assert.Contains("127.0.0.12,Better#Pass2,Error,Make sure you specified the correct password.", rows);
-            Assert.Contains(rows, r => r.StartsWith("127.0.0.12,short,Error,The password must be"));
+            Assert.Contains(rows, r => r.StartsWith("127.0.0.12,short,Error,The password length must be between 8 and 32."));
         }
 
         [Fact]
