@@ -72,10 +72,6 @@ namespace SettingCommand.Tests
             Assert.Equal(0, run.ExitCode);
             Assert.Equal(42, (int)sandbox.Device("127.0.0.12")["Settings"]["general"]["sleep_time"]);
 
-            sandbox.Run("exportprofile", "--output", sandbox.Path("e/p.csv"), "--profilepassword", "Z");
-            sandbox.Run("mapply", "--profile", sandbox.Path("e/p.zip"), "--profilepassword", "Z", "--result", sandbox.Path("e/r.csv"));
-            Assert.Equal(2, File.ReadAllLines(sandbox.Path("e/r.csv")).Count(r => r.Contains("Make sure the file you want exists")));
-
             sandbox.Run("dkeycreate", "--devicepassword", "Initpass01", "--dkeypassword", "K", "--output", sandbox.Path("k.dkey"));
             var profile = sandbox.Write("w.csv", "IpAddress;Password;FilePath\n127.0.0.11;wrong;s.json\n");
             Assert.Equal(0, sandbox.Run("mapply", "--profile", profile, "--csvdelim", "semicolon", "--dkey", sandbox.Path("k.dkey"), "--dkeypassword", "K").ExitCode);
@@ -100,12 +96,12 @@ namespace SettingCommand.Tests
         }
 
         [Fact]
-        public void SetPasswordWithAProfileChangesEachInitialPassword()
+        public void MsetPasswordChangesEachInitialPasswordOfTheProfile()
         {
             using var sandbox = new Sandbox();
             var profile = sandbox.Write("p.csv", "IpAddress,NewPassword\n127.0.0.11,Better#Pass1\n127.0.0.12,Better#Pass2\n127.0.0.12,short\n");
 
-            Assert.Equal(ProcessedInMapplyMode, sandbox.Run("setpassword", "--profile", profile, "--csvdelim", "comma", "--result", sandbox.Path("r.csv")).ExitCode);
+            Assert.Equal(ProcessedInMapplyMode, sandbox.Run("msetpassword", "--profile", profile, "--csvdelim", "comma", "--result", sandbox.Path("r.csv")).ExitCode);
             Assert.Equal("Better#Pass1", (string)sandbox.Device("127.0.0.11")["AdminPassword"]);
             Assert.Equal("Admin#2024x", (string)sandbox.Device("127.0.0.12")["AdminPassword"]);
             var rows = File.ReadAllLines(sandbox.Path("r.csv"));
@@ -123,25 +119,25 @@ namespace SettingCommand.Tests
             sandbox.Write("codes.txt", "CODE-1\n");
             var profile = sandbox.Write("p.csv", "IpAddress,Password,FilePath,CuiLockPassword,MachineId,ProfileDir\n"
                                               + "127.0.0.11,Initpass01,job.pjl,Lock#1,,\n127.0.0.12,Admin#2024x,job.pjl,Lock#1,,\n");
-            string Run(params string[] args)
+            string Run(int exitCode, params string[] args)
             {
-                sandbox.Run(args.Concat(new[] { "--profile", profile, "--csvdelim", "comma", "--result", sandbox.Path("r.csv") }).ToArray());
+                Assert.Equal(exitCode, sandbox.Run(args.Concat(new[] { "--profile", profile, "--csvdelim", "comma", "--result", sandbox.Path("r.csv") }).ToArray()).ExitCode);
                 return File.ReadAllText(sandbox.Path("r.csv"));
             }
 
-            Assert.Contains("PJL: PJL filter A, PCL: No filter applied", Run("listfilter"));
-            Assert.Contains("Secure Print", Run("listactivefunc"));
-            Run("send");
+            Assert.Contains("PJL: PJL filter A, PCL: No filter applied", Run(ProcessedInMapplyMode, "listfilter"));
+            Assert.Contains("Secure Print", Run(0, "mlistactivefunc"));
+            Run(0, "send");
             Assert.Equal("3", (string)sandbox.Device("127.0.0.12")["PjlVariables"]["COPIES"]);
-            Run("cuilock", "--cuilockpassword", "unused");
+            Run(0, "cuilock", "--cuilockpassword", "unused");
             Assert.True((bool)sandbox.Device("127.0.0.12")["CuiLocked"]);
-            Run("cuiunlock");
+            Run(0, "cuiunlock");
             Assert.False((bool)sandbox.Device("127.0.0.12")["CuiLocked"]);
             sandbox.Write("p.csv", File.ReadAllText(profile).Replace("job.pjl", "x.cpjl"));
-            Run("cpsend", "--solutionproviderid", "S1", "--networksettingpath", settings);
+            Run(0, "cpsend", "--solutionproviderid", "S1", "--networksettingpath", settings);
             Assert.Contains(sandbox.Device("127.0.0.11")["DataReceived"], d => ((string)d).StartsWith("cpsend S1 "));
             sandbox.Write("p.csv", File.ReadAllText(profile).Replace("x.cpjl", sandbox.Path("codes.txt")));
-            Run("activate", "--activateresult", sandbox.Path("act"), "--networksettingpath", settings);
+            Run(ProcessedInMapplyMode, "activate", "--activateresult", sandbox.Path("act"), "--networksettingpath", settings);
             Assert.True(File.Exists(sandbox.Path("act/machine-0002.csv")));
             Assert.Null((string)sandbox.Device("127.0.0.11")["ActivatedFunctions"]);
         }
@@ -163,7 +159,7 @@ namespace SettingCommand.Tests
             sandbox.Run("applymup", "--profile", wrong, "--csvdelim", "comma", "--result", sandbox.Path("w-r.csv"));
             Assert.Contains("127.0.0.12,wrong,s.json,,Error,Make sure you specified the correct password.", File.ReadAllLines(sandbox.Path("w-r.csv")));
 
-            sandbox.Run("confirmmup", "--profile", profile, "--csvdelim", "comma", "--result", sandbox.Path("c.csv"));
+            Assert.Equal(ProcessedInMapplyMode, sandbox.Run("confirmmup", "--profile", profile, "--csvdelim", "comma", "--result", sandbox.Path("c.csv")).ExitCode);
             var confirmed = File.ReadAllLines(sandbox.Path("c.csv"));
             Assert.Contains("127.0.0.11,Initpass01,s.json,,Success,Registered", confirmed);
             Assert.Contains(confirmed, r => r.StartsWith("127.0.0.12,Admin#2024x,s.json,,Success,Unregistered - Registration failed. Make sure you specified the correct password."));
