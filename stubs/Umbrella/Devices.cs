@@ -188,10 +188,6 @@ namespace Umbrella.Common.Data.Device
 
     public class DeviceData
     {
-        public DeviceData()
-        {
-        }
-
         public DeviceData(DeviceRecord record)
         {
             Ip = record.Ip;

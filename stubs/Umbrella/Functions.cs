@@ -203,7 +203,7 @@ namespace Umbrella.PF.BusinessLogic.LightSolution
             {
                 var result = licenseCodes.Count == 0
                                  ? CallbackResult.InvalidArgument
-                                 : DeviceStore.Update(device, _ => RefuseCodes(device, licenseCodes, resultFolderPath));
+                                 : DeviceStore.UpdateWithPassword(device, _ => RefuseCodes(device, licenseCodes, resultFolderPath));
                 progress?.Invoke(++done * 100 / devices.Count);
                 return result;
             });
@@ -223,8 +223,8 @@ namespace Umbrella.PF.BusinessLogic.LightSolution
         }
 
         /// <summary>
-        /// The maker's licence server checks each code; it is not here, and its stand-in refuses every code. The refusals
-        /// are written to the device's file in the result folder.
+        /// Once the printer has taken the password, the maker's licence server checks each code; it is not here, and its
+        /// stand-in refuses every code. The refusals are written to the device's file in the result folder.
         /// </summary>
         private static CallbackResult RefuseCodes(DeviceData device, List<string> licenseCodes, string resultFolderPath)
         {

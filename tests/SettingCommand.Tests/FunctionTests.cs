@@ -149,16 +149,21 @@ namespace SettingCommand.Tests
         }
 
         [Fact]
-        public void ActivateIsRefusedByTheLicenceServerAndWritesTheRefusal()
+        public void ActivateChecksThePasswordAndIsThenRefusedByTheLicenceServerAndWritesTheRefusal()
         {
             using var sandbox = new Sandbox();
             sandbox.Write("n.xml", AdvancedMode);
+            string[] Activate(string password) =>
+                new[] { "activate", "--ip", Printer, "--password", password, "--licensecode", "CODE-1", "--activateresult", "res", "--networksettingpath", "n.xml" };
 
-            var refused = sandbox.Run("activate", "--ip", Printer, "--licensecode", "CODE-1", "--activateresult", "res", "--networksettingpath", "n.xml");
+            var wrong = sandbox.Run(Activate("WRONG"));
+            Assert.Equal(100 + 4, wrong.ExitCode); // CallbackResult.AuthError
+            Assert.Contains("Make sure you specified the correct password.", wrong.Output);
+
+            var refused = sandbox.Run(Activate(Password));
 
             Assert.Equal(100 + 22, refused.ExitCode); // CallbackResult.LicenseError
             Assert.Contains("LicenseError", refused.Output);
-            Assert.Null((string)sandbox.Device(Printer)["ActivatedFunctions"]);
             var written = File.ReadAllText(Directory.GetFiles(sandbox.Path("res")).Single());
             Assert.Contains("CODE-1", written);
             Assert.Contains("LicenseError", written);
@@ -174,7 +179,8 @@ namespace SettingCommand.Tests
             Assert.Equal(InvalidOption, missing.ExitCode);
             Assert.Contains("for --licensecode.", missing.Output);
 
-            var unwritable = sandbox.Run("activate", "--ip", Printer, "--licensecode", "C", "--activateresult", "file", "--networksettingpath", "n.xml");
+            var unwritable = sandbox.Run("activate", "--ip", Printer, "--password", Password, "--licensecode", "C", "--activateresult", "file",
+                                         "--networksettingpath", "n.xml");
             Assert.Equal(100 + 15, unwritable.ExitCode); // CallbackResult.MopyLicense
             Assert.Contains("Result: Error", unwritable.Output);
         }

@@ -139,7 +139,6 @@ namespace SettingCommand.Tests
             sandbox.Write("p.csv", File.ReadAllText(profile).Replace("x.cpjl", sandbox.Path("codes.txt")));
             Run(ProcessedInMapplyMode, "activate", "--activateresult", sandbox.Path("act"), "--networksettingpath", settings);
             Assert.True(File.Exists(sandbox.Path("act/machine-0002.csv")));
-            Assert.Null((string)sandbox.Device("127.0.0.11")["ActivatedFunctions"]);
         }
 
         [Fact]

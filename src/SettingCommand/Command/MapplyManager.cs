@@ -62,7 +62,7 @@ namespace SettingCommand
                 {
                     File.WriteAllBytes(Path.Combine(outputDirPath, file.Name), file.Contents);
                 }
-                catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
+                catch (Exception)
                 {
                     failFiles.Add(file.FullName);
                 }

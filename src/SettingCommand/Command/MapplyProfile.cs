@@ -5,8 +5,6 @@ namespace SettingCommand
 {
     public class MapplyProfile : McommonProfile
     {
-        public string FilePath { get; set; } = "";
-
         public string Password { get; set; } = "";
 
         public string PackagePassword { get; set; } = "";

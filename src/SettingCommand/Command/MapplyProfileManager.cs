@@ -42,7 +42,6 @@ namespace SettingCommand
                            IpAddress = ipAddressIdx == -1 ? "" : values[ipAddressIdx],
                            NodeName = nodeNameIdx == -1 ? "" : values[nodeNameIdx],
                            SerialNumber = serialNumberIdx == -1 ? "" : values[serialNumberIdx],
-                           FilePath = values[filePathIdx],
                            Password = deployKey?.DevicePassword ?? values[passwordIdx],
                            PackagePassword = deployKey?.EdpkPassword ?? (edpkPasswordIdx == -1 ? "" : values[edpkPasswordIdx]),
                            SettingFileData = new SettingFileData(new FileInfo(Path.Combine(Path.GetDirectoryName(profilePath) ?? string.Empty,
