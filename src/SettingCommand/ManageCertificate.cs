@@ -57,7 +57,7 @@ namespace SettingCommand
                             continue;
                         if (line != null && line.First() == '[')
                         {
-                            address_type = line.Substring(1, line.IndexOf(']') - 1);
+                            address_type = line.Substring(1).Split(']')[0];
                             continue;
                         }
                         switch (address_type)

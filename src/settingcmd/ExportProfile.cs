@@ -51,7 +51,7 @@ namespace SettingCommand
                         }
                         if (line.First() == '[')
                         {
-                            headerName = line.Substring(1, line.IndexOf(']') - 1);
+                            headerName = line.Substring(1).Split(']')[0];
                             continue;
                         }
                         switch (headerName)

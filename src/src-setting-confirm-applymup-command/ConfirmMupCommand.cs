@@ -99,7 +99,7 @@ namespace SettingCommand
             {
                 var (profile, d) = pair;
                 OnNotify(profile,
-                    CallbackResult.PreSearch,
+                    CallbackResult.Processing,
                     isRecoredTime: true);
 
                 if (!d.MupSupport)

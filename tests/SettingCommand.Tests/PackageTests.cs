@@ -11,6 +11,7 @@ namespace SettingCommand.Tests
         private const int InvalidOptionParsed = 1;
         private const int FailedSchemaConvert = 6;
         private const int InvalidArgument = 105;
+        private const int UnknownError = 106;
         private const int ExCipherErrorPackageExtraction = 109;
         private const int ExCipherErrorDpkOpen = 110;
 
@@ -96,6 +97,9 @@ namespace SettingCommand.Tests
             Assert.Equal(ExCipherErrorPackageExtraction, sandbox.Run("convertsetting", "--source", sandbox.Path("in.edpk"), "--destination", sandbox.Path("o.json"), "--password", "Q").ExitCode);
             Assert.Equal(InvalidArgument, sandbox.Run("convertsetting", "--source", sandbox.Path("none.json"), "--destination", sandbox.Path("o.json")).ExitCode);
             Assert.Equal(InvalidOptionParsed, sandbox.Run("convertsetting", "--source", sandbox.Write("s.txt", Settings), "--destination", sandbox.Path("o.json")).ExitCode);
+
+            sandbox.Run("pack", "--packfiles", sandbox.Write("b.bin", "abc"), "--output", sandbox.Path("nojson.dpk"));
+            Assert.Equal(UnknownError, sandbox.Run("convertsetting", "--source", sandbox.Path("nojson.dpk"), "--destination", sandbox.Path("o.json")).ExitCode);
         }
     }
 }

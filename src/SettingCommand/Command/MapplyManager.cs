@@ -56,8 +56,15 @@ namespace SettingCommand
         public (bool isSuccess, List<string> failFiles) CopyUniqueFileToOutputDir(List<MapplyProfile> profiles, string outputDirPath)
         {
             var failFiles = new List<string>();
+            var writtenNames = new HashSet<string>();
             profiles.Select(p => p.SettingFileData).GroupBy(f => f.FullName).Select(g => g.First()).ToList().ForEach(file =>
             {
+                if (!writtenNames.Add(file.Name))
+                {
+                    failFiles.Add(file.FullName);
+                    return;
+                }
+
                 try
                 {
                     File.WriteAllBytes(Path.Combine(outputDirPath, file.Name), file.Contents);

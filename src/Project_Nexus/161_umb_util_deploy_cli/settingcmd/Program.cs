@@ -591,7 +591,7 @@ namespace SettingCommand
                                  @"State: Started",
                                  withTimeStamp: true);
 
-                var exitCode = 0;
+                var exitCode = ExitCode.ToExitCode(CallbackResult.UnknownError);
                 try
                 {
                     logger.WriteLine(
