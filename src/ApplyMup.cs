@@ -16,24 +16,24 @@ namespace SettingCommand
             var logger = Program.logger;
             var csvDelim = CsvDelims.ConvertSubOptionValueToCsvDelimiter(option.CsvDelimiter);
 
-            ApplyMupProfileManager manager;
+            ApplyMupProfileManager profileManager;
             try
             {
-                manager = new ApplyMupProfileManager(option, csvDelim);
+                profileManager = new ApplyMupProfileManager(option, csvDelim);
             }
             catch (Exception)
             {
                 return ExitCode.ToExitCode(AppLayerResult.ProfileOpenError);
             }
 
-            var (result, resultMessage) = manager.IsValidProfile(option);
+            var (result, resultMessage) = profileManager.IsValidProfile(option);
             if (!result)
             {
                 Program.logger.WriteLine(resultMessage, true);
                 return ExitCode.ToExitCode(AppLayerResult.InvalidProfile);
             }
 
-            var (applymupProfiles, errorMessage) = manager.CreateProfiles(false);
+            var (applymupProfiles, errorMessage) = profileManager.CreateProfiles(false);
             if (applymupProfiles == null)
             {
                 logger.WriteLine(errorMessage, true);
@@ -42,19 +42,19 @@ namespace SettingCommand
 
             var profileList = applymupProfiles.Select(p => p as ApplyMupProfile).ToList();
             var hasError = false;
-            using (var manager_ = new ApplyMupManager(csvDelim))
+            using (var manager = new ApplyMupManager(csvDelim))
             {
                 var (isSuccess, errors) =
-                    manager_.PrepareResultFile(option, manager.GetProfileHeaders());
+                    manager.PrepareResultFile(option, profileManager.GetProfileHeaders());
                 if (!isSuccess)
                 {
                     errors.ForEach(m => { logger.WriteLine(m, true); });
                     return ExitCode.ToExitCode(AppLayerResult.ResultFileError);
                 }
 
-                manager_.Execute(profileList);
+                manager.Execute(profileList);
 
-                hasError = manager_.HasError;
+                hasError = manager.HasError;
             }
 
             logger.WriteLine("Result: " + (hasError ? "Error" : "Done"), true);

@@ -55,16 +55,15 @@ namespace SettingCommand
                 {
                     new MicrosoftUniversalPrint().RegisterAsync(result =>
                     {
-                        var (MachineId, mMupResult) = result;
-                        var profile = profiles.First(s => s.Item2.Device.MachineId == MachineId).Item1;
+                        var (machineId, mupResult) = result;
+                        var profile = profiles.First(s => s.Item2.Device.MachineId == machineId).Item1;
 
-                        var isHaveMupRegistrationError = mMupResult.Error != BrMupRegistrationError.None;
-                        CallbackResult deviceResult;
+                        var isHaveMupRegistrationError = mupResult.Error != BrMupRegistrationError.None;
                         if (isHaveMupRegistrationError)
                         {
                             if (profile.ResultObject is MupResultObject resultObject)
                             {
-                                resultObject.Error = mMupResult.Error;
+                                resultObject.Error = mupResult.Error;
                                 var (isFound, (device, isSolutionProvider)) =
                                     SearchDevice(profile, Program.configuration);
                                 if (isFound)
@@ -77,7 +76,7 @@ namespace SettingCommand
                             HasError = true;
                         }
 
-                        deviceResult = mMupResult.Result;
+                        var deviceResult = mupResult.Result;
 
                         Program.logger.WriteLine("State: " + (isHaveMupRegistrationError ? "Failed" : deviceResult.ToString()) +
                                                  " - " +

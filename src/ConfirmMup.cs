@@ -17,24 +17,24 @@ namespace SettingCommand
             Program.ExitIfInvalidOption(option);
 
             var logger = Program.logger;
-            ConfirmMupProfileManager m;
+            ConfirmMupProfileManager profileManager;
             try
             {
-                m = new ConfirmMupProfileManager(option,
+                profileManager = new ConfirmMupProfileManager(option,
                     CsvDelims.ConvertSubOptionValueToCsvDelimiter(option.CsvDelimiter));
             }
             catch (Exception)
             {
                 return ExitCode.ToExitCode(AppLayerResult.ErrInvalidFormatCsvFile);
             }
-            (bool result, string errorString) = m.IsValidProfile(null);
+            (bool result, string errorString) = profileManager.IsValidProfile(null);
             if (!result)
             {
                 Program.logger.WriteLine(errorString);
                 return ExitCode.ToExitCode(AppLayerResult.ErrArgumentValue);
             }
 
-            (List<McommonProfile> profiles, string errorMessage) = m.CreateProfiles(false);
+            (List<McommonProfile> profiles, string errorMessage) = profileManager.CreateProfiles(false);
             if (profiles == null)
             {
                 logger.WriteLine(errorMessage);
@@ -43,18 +43,18 @@ namespace SettingCommand
 
             var mupProfiles = profiles.Select(p => p as ConfirmMupProfile).ToList();
             bool err;
-            using (McommonManager m1 = new ConfirmMupManager())
+            using (var manager = new ConfirmMupManager())
             {
-                (bool resultPrepare, List<string> resultErrorMessage) = m1.PrepareResultFile(option, m.GetProfileHeaders());
+                (bool resultPrepare, List<string> resultErrorMessage) = manager.PrepareResultFile(option, profileManager.GetProfileHeaders());
                 if (!resultPrepare)
                 {
                     resultErrorMessage.ForEach(message => logger.WriteLine(message));
                     return ExitCode.ToExitCode(AppLayerResult.ErrResultCsvFileCreate);
                 }
 
-                ((ConfirmMupManager)m1).Execute(mupProfiles);
+                manager.Execute(mupProfiles);
 
-                err = m1.HasError;
+                err = manager.HasError;
             }
 
             logger.WriteLine("Result: " + (err ? "Error" : "Done"));
@@ -85,11 +85,11 @@ namespace SettingCommand
                     CallbackResult.PreSearch,
                     isRecoredTime: true);
 
-                (bool search, (DeviceData d, _)) = SearchDevice(profile, Program.configuration);
+                (bool isFound, (DeviceData device, _)) = SearchDevice(profile, Program.configuration);
 
-                if (search)
+                if (isFound)
                 {
-                    pairs.Add((profile, d));
+                    pairs.Add((profile, device));
                 }
             });
 
@@ -97,20 +97,20 @@ namespace SettingCommand
 
             pairs.ForEach(pair =>
             {
-                var (profile, d) = pair;
+                var (profile, device) = pair;
                 OnNotify(profile,
                     CallbackResult.Processing,
                     isRecoredTime: true);
 
-                if (!d.MupSupport)
+                if (!device.MupSupport)
                 {
                     OnNotify(profile, CallbackResult.NotSupported, isRecoredTime: true);
                     return;
                 }
 
-                profile.Status = d.MupRegistrationStatus;
-                profile.Error = d.MupRegistrationError;
-                profile.ErrorDetail = d.MupErrorDetail;
+                profile.Status = device.MupRegistrationStatus;
+                profile.Error = device.MupRegistrationError;
+                profile.ErrorDetail = device.MupErrorDetail;
 
                 OnNotify(profile, CallbackResult.Success, isRecoredTime: true);
             });
@@ -153,11 +153,11 @@ namespace SettingCommand
                 return true;
             }
 
-            var r = ResultObject as ConfirmMupResultObject;
+            var resultObject = ResultObject as ConfirmMupResultObject;
 
-            ResultObject.ResultDetail = r.Status == BrMupRegistrationStatus.Registered
+            ResultObject.ResultDetail = resultObject.Status == BrMupRegistrationStatus.Registered
                 ? "Registered"
-                : r.GetErrorString();
+                : resultObject.GetErrorString();
 
             return true;
         }

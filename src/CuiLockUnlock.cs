@@ -19,51 +19,51 @@ namespace SettingCommand
             .ForEach(e => Program.VerifyOptionsAndExitIfNotEnough(e)
             );
 
-            var cc = Program.configuration;
-            var islockop = option is CustomUILockCommandOptions;
+            var configuration = Program.configuration;
+            var isLock = option is CustomUILockCommandOptions;
 
             if (option.IsSpecifyingProfile())
             {
                 Program.ExitIfInvalidOption(option);
 
-                McuiLockUnlockProfileManager m;
+                McuiLockUnlockProfileManager profileManager;
                 try
                 {
-                    m = new McuiLockUnlockProfileManager(option,
+                    profileManager = new McuiLockUnlockProfileManager(option,
                         CsvDelims.ConvertSubOptionValueToCsvDelimiter(option.CsvDelimiter));
                 }
                 catch (System.Exception)
                 {
                     return ExitCode.ToExitCode(AppLayerResult.ErrInvalidFormatCsvFile);
                 }
-                (bool result, string errorString) = m.IsValidProfile(option);
+                (bool result, string errorString) = profileManager.IsValidProfile(option);
                 if (!result)
                 {
                     Program.logger.WriteLine(errorString);
                     return ExitCode.ToExitCode(AppLayerResult.ErrArgumentValue);
                 }
 
-                (var profiles, var errorMessage) = m.CreateProfiles(false);
+                (var profiles, var errorMessage) = profileManager.CreateProfiles(false);
                 if (profiles == null)
                 {
                     Program.logger.WriteLine(errorMessage);
                     return ExitCode.ToExitCode(AppLayerResult.ErrArgumentValue);
                 }
 
-                var mupProfiles = profiles.Select(p => p as McuiLockUnlockProfile).ToList();
+                var lockUnlockProfiles = profiles.Select(p => p as McuiLockUnlockProfile).ToList();
                 bool err;
-                using (McuiLockUnlockManager m1 = new McuiLockUnlockManager())
+                using (McuiLockUnlockManager manager = new McuiLockUnlockManager())
                 {
-                    (bool resultPrepare, var resultErrorMessage) = m1.PrepareResultFile(option, m.GetProfileHeaders());
+                    (bool resultPrepare, var resultErrorMessage) = manager.PrepareResultFile(option, profileManager.GetProfileHeaders());
                     if (!resultPrepare)
                     {
                         resultErrorMessage.ForEach(message => Program.logger.WriteLine(message));
                         return ExitCode.ToExitCode(AppLayerResult.ErrResultCsvFileCreate);
                     }
 
-                    m1.Execute(mupProfiles, islockop);
+                    manager.Execute(lockUnlockProfiles, isLock);
 
-                    err = m1.HasError;
+                    err = manager.HasError;
                 }
 
                 Program.logger.WriteLine("Result: " + (err ? "Error" : "Done"));
@@ -74,32 +74,32 @@ namespace SettingCommand
             Program.VerifyOptionsAndExitIfNotEnough((() => option.CuiLockPassword != null,
             "Specify the password to turn on/off the Custom UI data write protection for --cuilockpassword."));
 
-            var k = DeployKey.Open(option);
+            var deployKey = DeployKey.Open(option);
 
-            var (nd, on) = Program.SearchDeviceAndExitIfFailed(option, cc);
-            if (k != null)
+            var (device, on) = Program.SearchDeviceAndExitIfFailed(option, configuration);
+            if (deployKey != null)
             {
-                nd.DevicePassword = k.DevicePassword;
+                device.DevicePassword = deployKey.DevicePassword;
             }
 
-            var ds = new System.Collections.Generic.List<Umbrella.Common.Data.Device.DeviceData>();
-            ds.Add(nd);
+            var devices = new System.Collections.Generic.List<Umbrella.Common.Data.Device.DeviceData>();
+            devices.Add(device);
 
             using (CancellationTokenSource cts = new CancellationTokenSource())
             {
-                var c = CustomUiDeploy.SetCustomUiDataWriteLock(
+                var task = CustomUiDeploy.SetCustomUiDataWriteLock(
                      umbrellaCallbackResult =>
                      {
                          Program.logger.WriteLine("State: " + umbrellaCallbackResult.Result.ToString());
-                     }, ds, islockop, option.CuiLockPassword,
+                     }, devices, isLock, option.CuiLockPassword,
                      false,
-                     cc.SectionSnmp.ConvertToSnmpConfig(), cts.Token, on, processTimeout: 30);
+                     configuration.SectionSnmp.ConvertToSnmpConfig(), cts.Token, on, processTimeout: 30);
 
 
-                Program.PostProcess(c.Result[0], null);
-                if (c.Result[0].Result != Umbrella.Common.Data.Result.CallbackResult.AuthError)
+                Program.PostProcess(task.Result[0], null);
+                if (task.Result[0].Result != Umbrella.Common.Data.Result.CallbackResult.AuthError)
                 {
-                    PjlUtil.ExecuteWriteStatus(nd, Umbrella.Common.Data.Log.LogCategory.LevelInfo);
+                    PjlUtil.ExecuteWriteStatus(device, Umbrella.Common.Data.Log.LogCategory.LevelInfo);
                 }
             }
 

@@ -19,7 +19,7 @@ namespace SettingCommand
     {
         internal static int Execute(ExportProfileCommandOptions option)
         {
-            new (Func<bool> Condition, string Messeage)[]
+            new (Func<bool> Condition, string Message)[]
             {
                 (()=>option.OutputFilePath!=null, "No output option set. Specify an output path using the --output option."),
                 (()=>option.CsvDelimiter == null || CsvDelims.IsValidCsvDelimiter(option.CsvDelimiter), "The delimiter you specified for --csvdelim is not valid.")

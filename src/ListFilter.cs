@@ -39,7 +39,7 @@ namespace SettingCommand
 
                 var listFilterProfiles = profiles.Select(p => p as MlistFilterProfile).ToList();
 
-                bool mapplyHasErrorOccurred;
+                bool hasErrorOccurred;
                 using (var manager = new MlistFilterManager())
                 {
                     var resultFilePreparationResult = manager.PrepareResultFile(option, profileManager.GetProfileHeaders());
@@ -52,19 +52,19 @@ namespace SettingCommand
                     }
 
                     manager.Execute(listFilterProfiles);
-                    mapplyHasErrorOccurred = manager.HasError;
+                    hasErrorOccurred = manager.HasError;
                 }
 
-                Program.logger.WriteLine("Result: " + (mapplyHasErrorOccurred ? "Error" : "Done"), true);
-                return Umbrella.Common.Deployment.ExitCode.ToExitCode(mapplyHasErrorOccurred ? Umbrella.Common.Deployment.AppLayerResult.DEPLOY_FAILED : Umbrella.Common.Deployment.AppLayerResult.SUCCESS);
+                Program.logger.WriteLine("Result: " + (hasErrorOccurred ? "Error" : "Done"), true);
+                return Umbrella.Common.Deployment.ExitCode.ToExitCode(hasErrorOccurred ? Umbrella.Common.Deployment.AppLayerResult.DEPLOY_FAILED : Umbrella.Common.Deployment.AppLayerResult.SUCCESS);
             }
             else
             {
                 Program.VerifyOptionsAndExitIfNotEnough((() => true, "Specify the file whose extension is .cpjl for --file."));
 
-                var someResult = Program.SearchDeviceAndExitIfFailed(option, configuration);
+                var searchResult = Program.SearchDeviceAndExitIfFailed(option, configuration);
 
-                DeviceData targetDevice = someResult.Item1;
+                DeviceData targetDevice = searchResult.Item1;
 
                 var callback = new Umbrella.Common.Data.Result.UmbrellaCallbackResult { MachineId = targetDevice.MachineId };
 

@@ -36,7 +36,6 @@ namespace SettingCommand
             var configuration = Program.configuration;
             var sectionDeviceTarget = configuration.SectionDeviceTarget;
             var sectionDeviceTargetIpRanges = configuration.SectionDeviceTargetIpRanges;
-            var targetConf = sectionDeviceTarget;
             sectionDeviceTarget.EnableBragent = sectionDeviceTarget.EnableUsb = false;
             sectionDeviceTarget.UnicastAddresses.Clear();
             sectionDeviceTargetIpRanges.Clear();
@@ -47,20 +46,20 @@ namespace SettingCommand
             var serialNumbersOfSettings = new List<string>();
             if (manageCertificateCommandOptions.FilePath != null)
             {
-                using (var sr = new System.IO.StreamReader(manageCertificateCommandOptions.FilePath))
+                using (var reader = new System.IO.StreamReader(manageCertificateCommandOptions.FilePath))
                 {
-                    string address_type = null;
-                    while (!sr.EndOfStream)
+                    string addressType = null;
+                    while (!reader.EndOfStream)
                     {
-                        var line = sr.ReadLine();
+                        var line = reader.ReadLine();
                         if (line != null && line.IsEmpty())
                             continue;
                         if (line != null && line.First() == '[')
                         {
-                            address_type = line.Substring(1).Split(']')[0];
+                            addressType = line.Substring(1).Split(']')[0];
                             continue;
                         }
-                        switch (address_type)
+                        switch (addressType)
                         {
                             case "ip":
                                 {
@@ -96,8 +95,8 @@ namespace SettingCommand
                     }
                 }
             }
-            targetConf.EnableUnicast = targetConf.UnicastAddresses.Any() || sectionDeviceTargetIpRanges.Any();
-            targetConf.EnableBroadcast = !targetConf.EnableUnicast;
+            sectionDeviceTarget.EnableUnicast = sectionDeviceTarget.UnicastAddresses.Any() || sectionDeviceTargetIpRanges.Any();
+            sectionDeviceTarget.EnableBroadcast = !sectionDeviceTarget.EnableUnicast;
             var discoveredDevices = new List<DeviceData>();
             using (var cts = new CancellationTokenSource())
             {
@@ -135,11 +134,11 @@ namespace SettingCommand
             }
             var listCertInfoResult = ListCertInfoManager.ListCertInfoAsync(configuration, discoveredDevices, manageCertificateCommandOptions.Password, manageCertificateCommandOptions.Period).Result;
 
-            var manageCertCallCallbackResults = new List<ManageCertCallbackResult>();
+            var manageCertCallbackResults = new List<ManageCertCallbackResult>();
 
             if (manageCertificateCommandOptions.ListOnly)
             {
-                manageCertCallCallbackResults.AddRange(listCertInfoResult);
+                manageCertCallbackResults.AddRange(listCertInfoResult);
             }
             else
             {
@@ -147,15 +146,15 @@ namespace SettingCommand
                     manageCertCallbackResult => manageCertCallbackResult.Result == CallbackResult.SUCCESS).ToList();
                 if (resultNotFailed.Count != 0)
                 {
-                    var manageCertCallCallbackResultWithSuccess = new Deploy().ManageCertificateAsync(
+                    var manageCertCallbackResultsWithSuccess = new Deploy().ManageCertificateAsync(
                         (callbackResult) => { },
                         discoveredDevices,
                         manageCertificateCommandOptions,
                         configuration, resultNotFailed).Result;
-                    manageCertCallCallbackResults.AddRange(manageCertCallCallbackResultWithSuccess);
+                    manageCertCallbackResults.AddRange(manageCertCallbackResultsWithSuccess);
                 }
 
-                manageCertCallCallbackResults.AddRange(listCertInfoResult.Where(
+                manageCertCallbackResults.AddRange(listCertInfoResult.Where(
                     manageCertCallbackResult =>
                     {
                         if (manageCertCallbackResult.Result != CallbackResult.SUCCESS)
@@ -176,7 +175,7 @@ namespace SettingCommand
 
             string[] csvHeaders = { "IpAddress", "NodeName", "CommonName", "ActionNeeded", "CurrentExpiryDate", "NewExpiryDate" };
             var resultsToWriteCsv = new List<ManageCertResultForCsv>();
-            foreach (var manageCertCallbackResult in manageCertCallCallbackResults)
+            foreach (var manageCertCallbackResult in manageCertCallbackResults)
             {
                 if (manageCertCallbackResult.Result != CallbackResult.SUCCESS)
                 {
@@ -244,7 +243,7 @@ namespace SettingCommand
                 }
 
                 var errorToAddrs = new List<string>();
-                foreach (var t in manageCertificateCommandOptions.EmailTo)
+                foreach (var emailTo in manageCertificateCommandOptions.EmailTo)
                 {
                     var smtpConfig = new SmtpConfig
                     {
@@ -259,10 +258,10 @@ namespace SettingCommand
                     };
 
                     var sendResult = SendEmail.Send(manageCertificateCommandOptions.EmailTitle, string.Empty,
-                        manageCertificateCommandOptions.EmailFrom, t,
+                        manageCertificateCommandOptions.EmailFrom, emailTo,
                         Umbrella.PF.Protocol.Smtp.SmtpWrapper.BrSmtpEncoding.UTF8, smtpConfig, fileName, 30, fileContents).Result;
                     if (sendResult.Result != CallbackResult.SUCCESS)
-                        errorToAddrs.Add(t);
+                        errorToAddrs.Add(emailTo);
                 }
                 if (!errorToAddrs.Any())
                 {
@@ -271,9 +270,9 @@ namespace SettingCommand
                 }
                 else
                 {
-                    foreach (var err in errorToAddrs)
+                    foreach (var errorToAddr in errorToAddrs)
                     {
-                        Program.logger.WriteLine("State: Error email to " + err);
+                        Program.logger.WriteLine("State: Error email to " + errorToAddr);
                     }
                 }
 

@@ -39,10 +39,10 @@ namespace SettingCommand
             ExitIfDuplicateDevices(devicePairs.Select(pair => pair.Item2));
 
             var activeResult = lightSolutionMain.GetActivatedLightSolutionFunction(devicePairs.Select(pair => pair.Item2).ToList(), Program.configuration).Result;
-            var hasErrorOccurred = activeResult.Item1;
-            var atDevices = activeResult.Item2;
+            var isSucceeded = activeResult.Item1;
+            var devices = activeResult.Item2;
 
-            if (!hasErrorOccurred)
+            if (!isSucceeded)
             {
                 devicePairs.ForEach(pair =>
                 {
@@ -51,7 +51,7 @@ namespace SettingCommand
                 return;
             }
 
-            atDevices.ForEach(device =>
+            devices.ForEach(device =>
             {
                 var targetProfile = devicePairs.Where(pair => device.MachineId == pair.Item2.MachineId).First().Item1;
                 targetProfile.ResultObject.ResultDetail = device.ActivatedFunctions ?? Resources.NO_FUNCTIONS_ACTIVATED;
@@ -70,14 +70,14 @@ namespace SettingCommand
         /// </summary>
         public override bool OnNotify(Umbrella.Common.Data.Result.CallbackResult result, bool isRecoredTime)
         {
-            var tempDetail = ResultObject.ResultDetail;
+            var detail = ResultObject.ResultDetail;
             if (base.OnNotify(result, isRecoredTime))
                 return true;
 
             switch (result)
             {
                 case Umbrella.Common.Data.Result.CallbackResult.SUCCESS:
-                    ResultObject.ResultDetail = tempDetail;
+                    ResultObject.ResultDetail = detail;
                     return true;
                 default:
                     return true;

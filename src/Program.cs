@@ -279,7 +279,7 @@ namespace SettingCommand
                               .WithParsed<ActivateCommandOptions>(options =>
                                    { exitCode = Activate.Execute(options); })
                               .WithParsed<ListActiveFuncCommandOptions>(options =>
-                                   { exitCode = ListActivateFunc(options); })
+                                   { exitCode = ListActiveFunc(options); })
                               .WithParsed<MlistActiveFuncCommandOption>(options =>
                                    { exitCode = options is ListActiveFuncCommandOptions ? exitCode : MlistActiveFunc(options); })
                               .WithParsed<ListFilterCommandOptions>(options =>
@@ -331,9 +331,9 @@ namespace SettingCommand
         private static String Usage => HelpText.AutoBuild(parserResult, h => h, e => e);
 
         private static Int32 MergeSchema(
-            MergeSchemaOptions mergeSchemaOptionsOptions)
+            MergeSchemaOptions mergeSchemaOptions)
         {
-            var mainSchemaPath = mergeSchemaOptionsOptions.MainSchemaPath;
+            var mainSchemaPath = mergeSchemaOptions.MainSchemaPath;
             if (String.IsNullOrEmpty(mainSchemaPath))
             {
                 Console.WriteLine(
@@ -344,7 +344,7 @@ namespace SettingCommand
                                            AppLayerResult.InvalidOptionParsed);
             }
 
-            var subSchemaPath = mergeSchemaOptionsOptions.SubSchemaPath;
+            var subSchemaPath = mergeSchemaOptions.SubSchemaPath;
             if (String.IsNullOrEmpty(subSchemaPath))
             {
                 Console.WriteLine(
@@ -355,7 +355,7 @@ namespace SettingCommand
                                            AppLayerResult.InvalidOptionParsed);
             }
 
-            var outputFilePath = mergeSchemaOptionsOptions.OutputFilePath;
+            var outputFilePath = mergeSchemaOptions.OutputFilePath;
             if (String.IsNullOrEmpty(outputFilePath))
             {
                 Console.WriteLine(
@@ -419,7 +419,7 @@ namespace SettingCommand
                 }
             }
 
-            var mainSchemeJson = File.ReadAllText(
+            var mainSchemaJson = File.ReadAllText(
                                                   mainSchemaPath);
 
             JObject mainSchemaJObject = null;
@@ -427,7 +427,7 @@ namespace SettingCommand
             try
             {
                 mainSchemaJObject = JsonUtil.ParseToJObjectWoTimeZoneConversion(
-                                                                                mainSchemeJson);
+                                                                                mainSchemaJson);
 
                 foreach (var s in subSchemaPaths)
                 {
@@ -669,13 +669,13 @@ namespace SettingCommand
                                      withTimeStamp: true);
 
                     SettingFileData specificSettingFileData = null;
-                    foreach (var _settingFileData in settingFileDatas)
+                    foreach (var settingFileData in settingFileDatas)
                     {
-                        if (_settingFileData.Name.EndsWith(
+                        if (settingFileData.Name.EndsWith(
                                                            ".JSON",
                                                            StringComparison.InvariantCultureIgnoreCase))
                         {
-                            specificSettingFileData = _settingFileData;
+                            specificSettingFileData = settingFileData;
                             break;
                         }
                     }
@@ -1247,7 +1247,7 @@ namespace SettingCommand
                                            AppLayerResult.InvalidOptionParsed);
             }
 
-            var result = SettingCommunicationMode.Standard;
+            var communicationMode = SettingCommunicationMode.Standard;
 
             var (device, fromCache) = SearchDeviceAndExitIfFailed(retrieveOption, configuration);
 
@@ -1264,9 +1264,9 @@ namespace SettingCommand
 
             using var cancellationTokenSource = new CancellationTokenSource();
 
-            using (new PhoenixSessionManagerMaintainer(result))
+            using (new PhoenixSessionManagerMaintainer(communicationMode))
             {
-                var async = new Deploy();
+                var deploy = new Deploy();
 
                 Action<(UmbrellaCallbackResult umbrellaCallbackResult, RetrieveResult retrieveResult)>
                     action = p => logger.WriteLine(
@@ -1300,7 +1300,7 @@ namespace SettingCommand
                         File.Delete(outputFilePath);
                     }
 
-                    var umbrellaCallbackResult = async.RetrieveAsync(
+                    var umbrellaCallbackResult = deploy.RetrieveAsync(
                                                                      action,
                                                                      new List<DeviceRetrieveProfile>
                                                                      {
@@ -1325,7 +1325,7 @@ namespace SettingCommand
                 }
                 else
                 {
-                    var umbrellaCallbackResult = async.RetrieveAsync(
+                    var umbrellaCallbackResult = deploy.RetrieveAsync(
                                                                      action,
                                                                      new List<DeviceData>
                                                                      {
@@ -1429,7 +1429,7 @@ namespace SettingCommand
             }
         }
 
-        private static Int32 ListActivateFunc(
+        private static Int32 ListActiveFunc(
             ListActiveFuncCommandOptions listActiveFuncOption)
         {
             if (listActiveFuncOption.IsSpecifyingProfile())

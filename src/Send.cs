@@ -23,18 +23,18 @@ namespace SettingCommand
 			{
 				Program.ExitIfInvalidOption(option);
 
-				MsendProfileManager profileMan;
+				MsendProfileManager profileManager;
 
 				try
 				{
-					profileMan = new MsendProfileManager(option, CsvDelims.ConvertSubOptionValueToCsvDelimiter(option.CsvDelimiter));
+					profileManager = new MsendProfileManager(option, CsvDelims.ConvertSubOptionValueToCsvDelimiter(option.CsvDelimiter));
 				}
 				catch (Exception)
 				{
 					return ExitCode.ToExitCode(AppLayerResult.PreferenceParameterProcessingFailed);
 				}
 
-				var (validity, msg) = profileMan.IsValidProfile(option);
+				var (validity, msg) = profileManager.IsValidProfile(option);
 
 				if (!validity)
 				{
@@ -42,7 +42,7 @@ namespace SettingCommand
 					return ExitCode.ToExitCode(AppLayerResult.CSVParsingFailed);
 				}
 
-				var (profiles, message) = profileMan.CreateProfiles();
+				var (profiles, message) = profileManager.CreateProfiles();
 
 				if (profiles == null)
 				{
@@ -54,9 +54,9 @@ namespace SettingCommand
 
 				bool hasError;
 
-				using (var send = new MsendManager())
+				using (var manager = new MsendManager())
 				{
-					var (result, errorMessages) = send.PrepareResultFile(option, profileMan.GetProfileHeaders());
+					var (result, errorMessages) = manager.PrepareResultFile(option, profileManager.GetProfileHeaders());
 
 					if (!result)
 					{
@@ -64,9 +64,9 @@ namespace SettingCommand
 						return ExitCode.ToExitCode(AppLayerResult.CreateResultFailed);
 					}
 
-					send.Execute(sendProfiles);
+					manager.Execute(sendProfiles);
 
-					hasError = send.HasError;
+					hasError = manager.HasError;
 				}
 
 				Program.logger.WriteLine("Result: " + (hasError ? "Error" : "Done"));
@@ -94,15 +94,15 @@ namespace SettingCommand
 				return ExitCode.ToExitCode(CallbackResult.CsvFileNotFoundException);
 			}
 
-			var dk = Umbrella.PF.BusinessLogic.Deploy.Mapply.DeployKey.Open(option);
+			var deployKey = DeployKey.Open(option);
 
 			using var cts = new CancellationTokenSource();
 
 			var (targetDevice, isProxy) = Program.SearchDeviceAndExitIfFailed(option, Program.configuration);
 
-			if (dk != null)
+			if (deployKey != null)
 			{
-				targetDevice.DevicePassword = dk.DevicePassword;
+				targetDevice.DevicePassword = deployKey.DevicePassword;
 			}
 
 			var devices = new List<KeyValuePair<DeviceData, string>>();
