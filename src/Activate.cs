@@ -167,8 +167,8 @@ namespace SettingCommand
                 var pairs = new List<(McommonProfile Profile, DeviceData Device)>();
                 profiles.ForEach(profile =>
                 {
-                    var (isFindDevice, deviceWithScanPort) = SearchDevice(profile, Program.configuration);
-                    DeviceData device = deviceWithScanPort.device;
+                    var (isFindDevice, deviceAndFromCache) = SearchDevice(profile, Program.configuration);
+                    DeviceData device = deviceAndFromCache.device;
                     if (!isFindDevice)
                     {
                         return;

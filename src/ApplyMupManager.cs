@@ -32,7 +32,7 @@ namespace SettingCommand
 
             var profiles = applymupProfiles.Select(profile =>
             {
-                var (isFound, (device, isSolutionProvider)) = SearchDevice(profile, Program.configuration);
+                var (isFound, (device, fromCache)) = SearchDevice(profile, Program.configuration);
                 if (!isFound)
                 {
                     return (profile, null);
@@ -46,7 +46,7 @@ namespace SettingCommand
 
                 device.DevicePassword = profile.DevicePassword;
                 return (profile, new MupRegisterProfile(device, profile.SettingFileData,
-                    profile.PackagePassword, isSolutionProvider));
+                    profile.PackagePassword, fromCache));
             }).Where(s => s.Item2 != null).ToList();
             ExitIfDuplicateDevices(profiles.Select(s => s.Item2.Device));
             using (var cts = new CancellationTokenSource())
@@ -64,7 +64,7 @@ namespace SettingCommand
                             if (profile.ResultObject is MupResultObject resultObject)
                             {
                                 resultObject.Error = mupResult.Error;
-                                var (isFound, (device, isSolutionProvider)) =
+                                var (isFound, (device, fromCache)) =
                                     SearchDevice(profile, Program.configuration);
                                 if (isFound)
                                 {

@@ -89,7 +89,7 @@ namespace SettingCommand
             DeployKey deployKey = DeployKey.Open(option);
 
             //装置の検索
-            (DeviceData device, bool isCached) = Program.SearchDeviceAndExitIfFailed(option, configuration);
+            (DeviceData device, bool fromCache) = Program.SearchDeviceAndExitIfFailed(option, configuration);
             //暗号化したパスワードを上書きする
             if (deployKey != null)
             {
@@ -102,7 +102,7 @@ namespace SettingCommand
                 var task = CryptPjl.SetCryptPjlData(umbrellaCallbackResult =>
                 {
                     Program.logger.WriteLine("State: " + umbrellaCallbackResult.Result.ToString(), isOutputToConsole: true);
-                }, devices, option.FilePath, option.SolutionProviderId, snmpConfig, cancellationTokenSource.Token, isCached, writeTotalCycle: 1000 /*1 Mで固定したい*/);
+                }, devices, option.FilePath, option.SolutionProviderId, snmpConfig, cancellationTokenSource.Token, fromCache, writeTotalCycle: 1000 /*1 Mで固定したい*/);
                 //後処理
                 Program.PostProcess(task.Result[0]);
 

@@ -76,7 +76,7 @@ namespace SettingCommand
 
             var deployKey = DeployKey.Open(option);
 
-            var (device, on) = Program.SearchDeviceAndExitIfFailed(option, configuration);
+            var (device, fromCache) = Program.SearchDeviceAndExitIfFailed(option, configuration);
             if (deployKey != null)
             {
                 device.DevicePassword = deployKey.DevicePassword;
@@ -93,7 +93,7 @@ namespace SettingCommand
                          Program.logger.WriteLine("State: " + umbrellaCallbackResult.Result.ToString());
                      }, devices, isLock, option.CuiLockPassword,
                      false,
-                     configuration.SectionSnmp.ConvertToSnmpConfig(), cts.Token, on, processTimeout: 30);
+                     configuration.SectionSnmp.ConvertToSnmpConfig(), cts.Token, fromCache, processTimeout: 30);
 
 
                 Program.PostProcess(task.Result[0], null);

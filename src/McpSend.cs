@@ -25,24 +25,24 @@ namespace SettingCommand
                 throw new ArgumentNullException(nameof(profiles));
             }
 
-            var dic = new Dictionary<(bool bSolutionProvider, string cryptPjlFilePath), List<(McommonProfile profile, DeviceData device)>>();
+            var dic = new Dictionary<(bool fromCache, string cryptPjlFilePath), List<(McommonProfile profile, DeviceData device)>>();
             var devices = new List<DeviceData>();
             profiles.ForEach(profile =>
             {
-                var (isFound, (device, bSolutionProvider)) = SearchDevice(profile, Program.configuration);
+                var (isFound, (device, fromCache)) = SearchDevice(profile, Program.configuration);
                 if (!isFound)
                 {
                     return;
                 }
                 devices.Add(device);
                 device.DevicePassword = profile.Password;
-                if (dic.TryGetValue((bSolutionProvider, profile.cryptPjlDataPath), out var list))
+                if (dic.TryGetValue((fromCache, profile.cryptPjlDataPath), out var list))
                 {
                     list.Add((profile, device));
                 }
                 else
                 {
-                    dic.Add((bSolutionProvider, profile.cryptPjlDataPath), new () { (profile, device) });
+                    dic.Add((fromCache, profile.cryptPjlDataPath), new () { (profile, device) });
                 }
             });
             
@@ -54,7 +54,7 @@ namespace SettingCommand
                 Task[] taskList = dic.Select(item => CryptPjl.SetCryptPjlData(result =>
                     OnNotify(item.Value.First(p => result.MachineId == p.device.MachineId).profile,
                         result.Result, true), item.Value.Select(p => p.device).ToList(), item.Key.cryptPjlFilePath,
-                    solutionProviderId, snmpConfig, cts.Token, item.Key.bSolutionProvider)).ToArray();
+                    solutionProviderId, snmpConfig, cts.Token, item.Key.fromCache)).ToArray();
                 Task.WaitAll(taskList);
             }
         }

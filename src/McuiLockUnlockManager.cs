@@ -40,15 +40,15 @@ namespace SettingCommand
                 throw new ArgumentNullException(nameof(profiles));
             }
 
-            Dictionary<(bool IsPing, string defaultDevicePassword), List<(McommonProfile Profile, DeviceData deviceData)>> dic 
-                = new Dictionary<(bool IsPing, string defaultDevicePassword), List<(McommonProfile Profile, DeviceData deviceData)>>();
+            Dictionary<(bool fromCache, string cuiLockPassword), List<(McommonProfile Profile, DeviceData deviceData)>> dic 
+                = new Dictionary<(bool fromCache, string cuiLockPassword), List<(McommonProfile Profile, DeviceData deviceData)>>();
             List<DeviceData> devices = new List<DeviceData>();
             profiles.ForEach(profile =>
             {
-                (bool IsEquipment, (DeviceData deviceData, bool isPing) forSetter) = SearchDevice(profile, Program.configuration);
-                DeviceData deviceData = forSetter.deviceData;
-                bool isPing = forSetter.isPing;
-                if (!IsEquipment)
+                (bool isFound, (DeviceData deviceData, bool fromCache) device) = SearchDevice(profile, Program.configuration);
+                DeviceData deviceData = device.deviceData;
+                bool fromCache = device.fromCache;
+                if (!isFound)
                 {
                     // 対象外機種(ここではCustom UI機能が使えない機種)の場合は処理スキップ
                     return;
@@ -57,13 +57,13 @@ namespace SettingCommand
                 devices.Add(deviceData);
                 deviceData.DevicePassword = profile.Password;
 
-                if (dic.TryGetValue((isPing, profile.CuiLockPassword), out List<(McommonProfile Profile, DeviceData deviceData)> tmpList1))
+                if (dic.TryGetValue((fromCache, profile.CuiLockPassword), out List<(McommonProfile Profile, DeviceData deviceData)> list))
                 {
-                    tmpList1.Add((profile, deviceData));
+                    list.Add((profile, deviceData));
                     return;
                 }
 
-                dic.Add((isPing, profile.CuiLockPassword), new List<(McommonProfile Profile, DeviceData deviceData)>() { (profile, deviceData) });
+                dic.Add((fromCache, profile.CuiLockPassword), new List<(McommonProfile Profile, DeviceData deviceData)>() { (profile, deviceData) });
             });
             // デバイスデータに複数同じデータがないかどうか dic を作った後でチェックする
             ExitIfDuplicateDevices(devices);
@@ -79,8 +79,8 @@ namespace SettingCommand
                     base.OnNotify(item.Value.First(p => result.MachineId == p.deviceData.MachineId).Profile, result.Result);
                 }
                 , item.Value.Select(p => p.deviceData).ToList()
-                , isCuilock, item.Key.defaultDevicePassword, false, snmpConfig, cts.Token
-                , item.Key.IsPing)).ToArray();
+                , isCuilock, item.Key.cuiLockPassword, false, snmpConfig, cts.Token
+                , item.Key.fromCache)).ToArray();
                 Task.WaitAll(tasks);
             }
         }

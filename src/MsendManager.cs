@@ -22,20 +22,20 @@ namespace SettingCommand
         {
             if (profiles is null) { throw new ArgumentNullException(nameof(profiles)); }
 
-            var list4NodeName = new List<(McommonProfile Profile, KeyValuePair<DeviceData, string> Pair)>();
-            var list4IpAddress = new List<(McommonProfile Profile, KeyValuePair<DeviceData, string> Pair)>();
+            var listFromCache = new List<(McommonProfile Profile, KeyValuePair<DeviceData, string> Pair)>();
+            var listNotFromCache = new List<(McommonProfile Profile, KeyValuePair<DeviceData, string> Pair)>();
             var devices = new List<DeviceData>();
 
             profiles.ForEach(profile =>
             {
-                var (match, (device, byNodeName)) = SearchDevice(profile, Program.configuration);
+                var (match, (device, fromCache)) = SearchDevice(profile, Program.configuration);
 
                 if (!match) { return; }
 
                 devices.Add(device);
                 device.DevicePassword = profile.Password;
 
-                (byNodeName ? list4NodeName : list4IpAddress).Add((profile, new KeyValuePair<DeviceData, string>(device, profile.FilePath)));
+                (fromCache ? listFromCache : listNotFromCache).Add((profile, new KeyValuePair<DeviceData, string>(device, profile.FilePath)));
             });
 
             ExitIfDuplicateDevices(devices, null);
@@ -45,8 +45,8 @@ namespace SettingCommand
                 SnmpConfig snmpconf = Program.configuration.SectionSnmp.ConvertToSnmpConfig();
                 var send = new Umbrella.PF.BusinessLogic.Send.Send();
 
-                System.Threading.Tasks.Task.WaitAll(send.SendFile(result => OnNotify(list4NodeName.First(p => result.MachineId == p.Pair.Key.MachineId).Profile, result.Result, true, null), list4NodeName.Select(p => p.Pair).ToList(), snmpconf, cts.Token, true, 1000),
-                                                    send.SendFile(result => OnNotify(list4IpAddress.First(p => result.MachineId == p.Pair.Key.MachineId).Profile, result.Result, true, null), list4IpAddress.Select(p => p.Pair).ToList(), snmpconf, cts.Token, false, 1000));
+                System.Threading.Tasks.Task.WaitAll(send.SendFile(result => OnNotify(listFromCache.First(p => result.MachineId == p.Pair.Key.MachineId).Profile, result.Result, true, null), listFromCache.Select(p => p.Pair).ToList(), snmpconf, cts.Token, true, 1000),
+                                                    send.SendFile(result => OnNotify(listNotFromCache.First(p => result.MachineId == p.Pair.Key.MachineId).Profile, result.Result, true, null), listNotFromCache.Select(p => p.Pair).ToList(), snmpconf, cts.Token, false, 1000));
 
             }
         }

@@ -51,9 +51,9 @@ namespace SettingCommand
 					return;
 				}
 
-				var (exist, deviceAndLocation) = SearchDevice(profile, Program.configuration);
+				var (exist, deviceAndFromCache) = SearchDevice(profile, Program.configuration);
 
-				var (device, isProxy) = deviceAndLocation;
+				var (device, fromCache) = deviceAndFromCache;
 
 				if (!exist)
 				{
@@ -62,7 +62,7 @@ namespace SettingCommand
 
 				devices.Add(device);
 
-				var key = (isProxy, profile.NewPassword);
+				var key = (fromCache, profile.NewPassword);
 
 				if (!dic.ContainsKey(key))
 				{

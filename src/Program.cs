@@ -1062,7 +1062,7 @@ namespace SettingCommand
                                                             settingFileData,
                                                             configuration,
                                                             cancellationTokenSource.Token,
-                                                            nekoMode: fromCache,
+                                                            fromCache: fromCache,
                                                             deployKey?.EdpkPassword ??
                                                             applyCommandOption.Password,
                                                             deployOptions: GetDeployOptions(applyCommandOption)
@@ -1308,7 +1308,7 @@ namespace SettingCommand
                                                                      },
                                                                      configuration,
                                                                      cancellationTokenSource.Token,
-                                                                     nekoMode: fromCache,
+                                                                     fromCache: fromCache,
                                                                      retrieveOptions: deployOptions
                                                                     ).Result[
                                                                          0
@@ -1337,7 +1337,7 @@ namespace SettingCommand
                                                                      outputFilePath,
                                                                      configuration,
                                                                      cancellationTokenSource.Token,
-                                                                     nekoMode: fromCache,
+                                                                     fromCache: fromCache,
                                                                      retrieveOptions: deployOptions,
                                                                      pjlPassword: retrieveOption.Password
                                                                     ).Result[
@@ -1573,7 +1573,7 @@ namespace SettingCommand
                                                                  newpassword,
                                                                  configuration,
                                                                  cancellationTokenSource.Token,
-                                                                 nekoMode: fromCache);
+                                                                 fromCache: fromCache);
 
             PostProcess(task.Result[0]);
 

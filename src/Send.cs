@@ -98,7 +98,7 @@ namespace SettingCommand
 
 			using var cts = new CancellationTokenSource();
 
-			var (targetDevice, isProxy) = Program.SearchDeviceAndExitIfFailed(option, Program.configuration);
+			var (targetDevice, fromCache) = Program.SearchDeviceAndExitIfFailed(option, Program.configuration);
 
 			if (deployKey != null)
 			{
@@ -116,7 +116,7 @@ namespace SettingCommand
 			{
 				Program.logger.WriteLine("State: " + McommonProfile.ConvertResultToMessage(umbrellaCallbackResult.Result));
 			},
-			devices, snmpConfig, cts.Token, isProxy);
+			devices, snmpConfig, cts.Token, fromCache);
 
 			Program.PostProcess(task.Result[0]);
 

@@ -120,14 +120,14 @@ namespace Umbrella.PF.BusinessLogic.Deploy
     {
         public Task<List<DeployResult>> DeployAsync(Action<UmbrellaCallbackResult> callback, List<DeviceData> devices, string password,
                                                     SettingFileData settingFileData, ConfigurationControl configuration,
-                                                    CancellationToken cancellationToken, bool nekoMode, string packagePassword,
+                                                    CancellationToken cancellationToken, bool fromCache, string packagePassword,
                                                     DeployOptions deployOptions = null) =>
             DeviceRun.Each(devices, device => device, (_, result) => callback?.Invoke(result),
                            device => Apply(device, settingFileData, packagePassword, deployOptions ?? new DeployOptions()));
 
         public Task<List<UmbrellaCallbackResult>> RetrieveAsync(Action<(UmbrellaCallbackResult umbrellaCallbackResult, RetrieveResult retrieveResult)> callback,
                                                                 List<DeviceRetrieveProfile> profiles, ConfigurationControl configuration,
-                                                                CancellationToken cancellationToken, bool nekoMode = false,
+                                                                CancellationToken cancellationToken, bool fromCache = false,
                                                                 DeployOptions retrieveOptions = null) =>
             DeviceRun.Each(profiles, profile => profile.Device,
                            (profile, result) => callback?.Invoke((result, new RetrieveResult { OutputFilePath = profile.OutputPath })),
@@ -136,11 +136,11 @@ namespace Umbrella.PF.BusinessLogic.Deploy
         public Task<List<UmbrellaCallbackResult>> RetrieveAsync(Action<(UmbrellaCallbackResult umbrellaCallbackResult, RetrieveResult retrieveResult)> callback,
                                                                 List<DeviceData> devices, DeviceRetrieveProfile.OutputFileInfo.DestinationType destinationType,
                                                                 string outputFilePath, ConfigurationControl configuration,
-                                                                CancellationToken cancellationToken, bool nekoMode = false,
+                                                                CancellationToken cancellationToken, bool fromCache = false,
                                                                 DeployOptions retrieveOptions = null, string pjlPassword = null) =>
             RetrieveAsync(callback,
                           devices.Select(device => new DeviceRetrieveProfile(device, null, new(destinationType, outputFilePath, String.Empty, true), pjlPassword)).ToList(),
-                          configuration, cancellationToken, nekoMode, retrieveOptions);
+                          configuration, cancellationToken, fromCache, retrieveOptions);
 
         private static DeployResult Apply(DeviceData device, SettingFileData settingFileData, string packagePassword, DeployOptions options)
         {
@@ -328,7 +328,7 @@ namespace Umbrella.PF.BusinessLogic.Password
         /// </summary>
         public static Task<List<UmbrellaCallbackResult>> ChangeInitialPasswordAsync(Action<UmbrellaCallbackResult> callback, List<DeviceData> devices,
                                                                                     string newPassword, ConfigurationControl configuration,
-                                                                                    CancellationToken cancellationToken, bool nekoMode = false) =>
+                                                                                    CancellationToken cancellationToken, bool fromCache = false) =>
             DeviceRun.Each(devices, device => device, (_, result) => callback?.Invoke(result), device => new UmbrellaCallbackResult
             {
                 Result = DeviceStore.Update(device, record =>

@@ -59,7 +59,7 @@ namespace Umbrella.PF.BusinessLogic.Send
                       RegexOptions.IgnoreCase | RegexOptions.Multiline);
 
         public Task<List<UmbrellaCallbackResult>> SendFile(Action<UmbrellaCallbackResult> callback, List<KeyValuePair<DeviceData, string>> devices,
-                                                           SnmpConfig snmpConfig, CancellationToken cancellationToken, bool isProxy,
+                                                           SnmpConfig snmpConfig, CancellationToken cancellationToken, bool fromCache,
                                                            int writeTotalCycle = 1000) =>
             DeviceRun.Each(callback, devices, pair => pair.Key, pair => DeviceRun.WithFile(pair.Value, data =>
                 DeviceStore.Update(pair.Key, record =>
@@ -73,7 +73,7 @@ namespace Umbrella.PF.BusinessLogic.Send
         /// Sends the PJL data and gives the printer's answer to its queries; GetInformationFailed when it asks nothing.
         /// </summary>
         public Task<(CallbackResult result, byte[] responseData)> ReadPjl(DeviceData device, byte[] data, SnmpConfig snmpConfig,
-                                                                         int retryCount, int timeoutSeconds, bool isProxy)
+                                                                         int retryCount, int timeoutSeconds, bool fromCache)
         {
             var answer = "";
             var result = DeviceStore.Update(device, record =>
@@ -123,7 +123,7 @@ namespace Umbrella.PF.BusinessLogic.CryptPjl
     {
         public static Task<List<UmbrellaCallbackResult>> SetCryptPjlData(Action<UmbrellaCallbackResult> callback, List<DeviceData> devices,
                                                                          string cryptPjlFilePath, string solutionProviderId, SnmpConfig snmpConfig,
-                                                                         CancellationToken cancellationToken, bool isCached, int writeTotalCycle = 1000) =>
+                                                                         CancellationToken cancellationToken, bool fromCache, int writeTotalCycle = 1000) =>
             DeviceRun.Each(callback, devices, device => device, device => DeviceRun.WithFile(cryptPjlFilePath, data =>
                 DeviceStore.UpdateWithPassword(device, record =>
                 {
@@ -145,7 +145,7 @@ namespace Umbrella.PF.BusinessLogic.CustomUiDeploy
         public static Task<List<UmbrellaCallbackResult>> SetCustomUiDataWriteLock(Action<UmbrellaCallbackResult> callback, List<DeviceData> devices,
                                                                                   bool isLock, string cuiLockPassword, bool viaUsb,
                                                                                   SnmpConfig snmpConfig, CancellationToken cancellationToken,
-                                                                                  bool isPing, int processTimeout = 30) =>
+                                                                                  bool fromCache, int processTimeout = 30) =>
             DeviceRun.Each(callback, devices, device => device, device => DeviceStore.UpdateWithPassword(device, record =>
             {
                 if (!isLock && record.CuiLocked && record.CuiLockPassword != cuiLockPassword)

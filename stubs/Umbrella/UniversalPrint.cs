@@ -14,12 +14,11 @@ namespace Umbrella.PF.BusinessLogic.Deploy
 {
     public class MupRegisterProfile
     {
-        public MupRegisterProfile(DeviceData device, SettingFileData settingFileData, string packagePassword, bool isSolutionProvider)
+        public MupRegisterProfile(DeviceData device, SettingFileData settingFileData, string packagePassword, bool fromCache)
         {
             Device = device;
             SettingFileData = settingFileData;
             PackagePassword = packagePassword;
-            IsSolutionProvider = isSolutionProvider;
         }
 
         public DeviceData Device { get; }
@@ -27,8 +26,6 @@ namespace Umbrella.PF.BusinessLogic.Deploy
         public SettingFileData SettingFileData { get; }
 
         public string PackagePassword { get; }
-
-        public bool IsSolutionProvider { get; }
     }
 
     public class MupResult
