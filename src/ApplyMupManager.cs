@@ -108,9 +108,9 @@ namespace SettingCommand
 
         public ApplyMupProfile(string[] values = null) : base(values) { }
 
-        public override bool OnNotify(CallbackResult result, bool isRecoredTime)
+        public override bool OnNotify(CallbackResult result, bool isRecordTime)
         {
-            if (base.OnNotify(result, isRecoredTime))
+            if (base.OnNotify(result, isRecordTime))
             {
                 return true;
             }

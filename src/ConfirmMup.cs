@@ -83,7 +83,7 @@ namespace SettingCommand
             {
                 OnNotify(profile,
                     CallbackResult.PreSearch,
-                    isRecoredTime: true);
+                    isRecordTime: true);
 
                 (bool isFound, (DeviceData device, _)) = SearchDevice(profile, Program.configuration);
 
@@ -100,11 +100,11 @@ namespace SettingCommand
                 var (profile, device) = pair;
                 OnNotify(profile,
                     CallbackResult.Processing,
-                    isRecoredTime: true);
+                    isRecordTime: true);
 
                 if (!device.MupSupport)
                 {
-                    OnNotify(profile, CallbackResult.NotSupported, isRecoredTime: true);
+                    OnNotify(profile, CallbackResult.NotSupported, isRecordTime: true);
                     return;
                 }
 
@@ -112,7 +112,7 @@ namespace SettingCommand
                 profile.Error = device.MupRegistrationError;
                 profile.ErrorDetail = device.MupErrorDetail;
 
-                OnNotify(profile, CallbackResult.Success, isRecoredTime: true);
+                OnNotify(profile, CallbackResult.Success, isRecordTime: true);
             });
         }
     }
@@ -141,9 +141,9 @@ namespace SettingCommand
             set => (ResultObject as ConfirmMupResultObject).ErrorDetail = value;
         }
 
-        public override bool OnNotify(CallbackResult result, bool isRecoredTime = false)
+        public override bool OnNotify(CallbackResult result, bool isRecordTime = false)
         {
-            if (base.OnNotify(result, isRecoredTime))
+            if (base.OnNotify(result, isRecordTime))
             {
                 return true;
             }

@@ -68,10 +68,10 @@ namespace SettingCommand
         /// <summary>
         /// OnNotifyをオーバーライドするが、ProcessResult（進捗率）はsuper.OnNotifyに任せ、別要素を変更しない
         /// </summary>
-        public override bool OnNotify(Umbrella.Common.Data.Result.CallbackResult result, bool isRecoredTime)
+        public override bool OnNotify(Umbrella.Common.Data.Result.CallbackResult result, bool isRecordTime)
         {
             var detail = ResultObject.ResultDetail;
-            if (base.OnNotify(result, isRecoredTime))
+            if (base.OnNotify(result, isRecordTime))
                 return true;
 
             switch (result)

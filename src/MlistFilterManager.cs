@@ -93,10 +93,10 @@ namespace SettingCommand
         /// <summary>
         /// OnNotifyをオーバーライドするが、ProcessResult（進捗率）はsuper.OnNotifyに任せ、別要素を変更しない
         /// </summary>
-        public override bool OnNotify(Umbrella.Common.Data.Result.CallbackResult result, bool isRecordedTime)
+        public override bool OnNotify(Umbrella.Common.Data.Result.CallbackResult result, bool isRecordTime)
         {
             var detail = ResultObject.ResultDetail;
-            if (base.OnNotify(result, isRecordedTime))
+            if (base.OnNotify(result, isRecordTime))
                 return true;
             ResultObject.ResultDetail = detail;
             return true;

@@ -168,7 +168,7 @@ namespace Umbrella.PF.BusinessLogic.Deploy.Mapply
         /// <summary>
         /// Records the result: true while it is only progress, false once it is final.
         /// </summary>
-        public virtual bool OnNotify(CallbackResult result, bool isRecoredTime = false)
+        public virtual bool OnNotify(CallbackResult result, bool isRecordTime = false)
         {
             if (IsProgress(result))
             {
@@ -349,9 +349,9 @@ namespace Umbrella.PF.BusinessLogic.Deploy.Mapply
             return (true, (device, false));
         }
 
-        protected void OnNotify(McommonProfile profile, CallbackResult result, bool isRecoredTime = false, string detail = null)
+        protected void OnNotify(McommonProfile profile, CallbackResult result, bool isRecordTime = false, string detail = null)
         {
-            profile.OnNotify(result, isRecoredTime);
+            profile.OnNotify(result, isRecordTime);
             if (detail != null)
             {
                 profile.ResultObject.ResultDetail = detail;
