@@ -112,7 +112,7 @@ namespace SettingCommand
                 PjlUtil.ExecuteWriteStatus(device, Umbrella.Common.Data.Log.LogCategory.SolutionLicense);
             }
 
-            return 0;
+            return ExitCode.Success;
         }
 
         /// <summary>

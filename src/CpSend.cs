@@ -112,7 +112,7 @@ namespace SettingCommand
                 }
             }
 
-            return 0;
+            return ExitCode.Success;
         }
     }
 }

@@ -103,7 +103,7 @@ namespace SettingCommand
                 }
             }
 
-            return 0;
+            return ExitCode.Success;
         }
     }
 }

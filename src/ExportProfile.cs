@@ -176,7 +176,7 @@ namespace SettingCommand
                 Path.Combine(Path.GetDirectoryName(option.OutputFilePath), Path.GetFileNameWithoutExtension(option.OutputFilePath)
                     + (option.ProfilePassword == null ? ".csv" : ".zip"));
             Deploy.ExportSettingProfiles(profiles, outputPath, configuration.SectionOperationMode, option.ProfilePassword, CsvDelims.ConvertSubOptionValueToCsvDelimiter(option.CsvDelimiter)).Wait();
-            return 0;
+            return ExitCode.Success;
         }
     }
 }

@@ -75,7 +75,7 @@ namespace SettingCommand
                     message = "Not supported";
                     callback.Result = Umbrella.Common.Data.Result.CallbackResult.NOT_SUPPORT;
                     Program.PostProcess(callback, message);
-                    return 0;
+                    return Umbrella.Common.Deployment.ExitCode.Success;
                 }
 
                 message = string.IsNullOrEmpty(targetDevice.PjlFilterName) ? "PJL: No filter applied, " : $"PJL: {targetDevice.PjlFilterName}, ";
@@ -84,7 +84,7 @@ namespace SettingCommand
 
                 Program.logger.WriteLine(message, true);
                 Program.PostProcess(callback, null);
-                return 0;
+                return Umbrella.Common.Deployment.ExitCode.Success;
             }
         }
     }

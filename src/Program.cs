@@ -94,7 +94,7 @@ namespace SettingCommand
                                            CallbackResult.UnknownError);
             }
             
-            var exitCode = 0;
+            var exitCode = ExitCode.Success;
             
             try
             {
@@ -489,7 +489,7 @@ namespace SettingCommand
                                   path: outputFilePath,
                                   contents: mergedSchema.ToString());
 
-            return 0;
+            return ExitCode.Success;
         }
 
         private static Int32 ConvertSetting(
@@ -778,7 +778,7 @@ namespace SettingCommand
                     logger.WriteLine(
                                      @"Result: Done",
                                      withTimeStamp: true);
-                    exitCode = 0;
+                    exitCode = ExitCode.Success;
                 }
                 catch (Exception)
                 {
@@ -790,7 +790,7 @@ namespace SettingCommand
                 return exitCode;
             }
             
-            return 0;
+            return ExitCode.Success;
         }
 
         internal static void VerifyOptionsAndExitIfNotEnough(
@@ -1073,7 +1073,7 @@ namespace SettingCommand
                 PostProcess(deployResult);
             }
 
-            return 0;
+            return ExitCode.Success;
         }
 
         private static Int32 Mapply(MapplyCommandOptions mapplyCommandOption)
@@ -1359,7 +1359,7 @@ namespace SettingCommand
                              @"The retrieved file was saved to: " + outputFilePath,
                              withTimeStamp: true);
 
-            return 0;
+            return ExitCode.Success;
         }
 
         /// <summary>
@@ -1461,7 +1461,7 @@ namespace SettingCommand
                             MachineId = device.MachineId
                         });
 
-            return 0;
+            return ExitCode.Success;
         }
 
         /// <summary>
@@ -1584,7 +1584,7 @@ namespace SettingCommand
                                            LogCategory.AdministratorPasswordSettings);
             }
 
-            return 0;
+            return ExitCode.Success;
         }
 
         /// <summary>
@@ -1737,7 +1737,7 @@ namespace SettingCommand
                                               .FailedCreateArchiveFile);
             }
 
-            return 0;
+            return ExitCode.Success;
         }
 
         private static Int32 Unpack(
@@ -1844,7 +1844,7 @@ namespace SettingCommand
                 return ExitCode.ToExitCode(AppLayerResult.FailedExtractArchiveFile);
             }
 
-            return 0;
+            return ExitCode.Success;
         }
 
         private static String GetEntryPathInDirectory(String baseDir, String entryName)
@@ -1934,7 +1934,7 @@ namespace SettingCommand
                                  withTimeStamp: true);
             }
 
-            return 0;
+            return ExitCode.Success;
         }
 
         private static Int32 DkeyCreate(
@@ -1966,7 +1966,7 @@ namespace SettingCommand
                              @"Result: Done",
                              withTimeStamp: true);
 
-            return 0;
+            return ExitCode.Success;
         }
 
         private static void Eula(EulaOptions eulaOptions)

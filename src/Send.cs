@@ -71,7 +71,7 @@ namespace SettingCommand
 
 				Program.logger.WriteLine("Result: " + (hasError ? "Error" : "Done"));
 
-				return ExitCode.ToExitCode(hasError ? AppLayerResult.ExecuteError : 0);
+				return ExitCode.ToExitCode(hasError ? AppLayerResult.ExecuteError : AppLayerResult.NoError);
 			}
 
 			#endregion
@@ -125,7 +125,7 @@ namespace SettingCommand
 				PjlUtil.ExecuteWriteStatus(targetDevice, LogCategory.System);
 			}
 
-			return 0;
+			return ExitCode.Success;
 
 			#endregion
 		}
