@@ -116,10 +116,7 @@ namespace SettingCommand
                 configuration = new ConfigurationControl();
 
                 // 使用しないオプションの検査    
-                var invalidCommand = ConfigurationManager.AppSettings[        (
-                                                                          "InvalidCommand"
-                                                                         )]
-                                                   ?.Split(         (','));
+                var invalidCommand = ConfigurationManager.AppSettings["InvalidCommand"]?.Split(',');
 
                 var command = args.FirstOrDefault();
 
@@ -1437,9 +1434,9 @@ namespace SettingCommand
                 return MlistActiveFunc(listActiveFuncOption);
             }
 
-            VerifyOptionsAndExitIfNotEnough(((Func<Boolean>)(() =>
+            VerifyOptionsAndExitIfNotEnough((() =>
                                                                  listActiveFuncOption
-                                                                    .IsSpecifyingTargetDevice()),
+                                                                    .IsSpecifyingTargetDevice(),
                                              @"You must specify a target device or profile."));
 
             var (device, _) = SearchDeviceAndExitIfFailed(listActiveFuncOption, configuration);
